@@ -1,0 +1,177 @@
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Windows;
+using System.Windows.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using GalriVo.Models;
+using GalriVo.Services;
+using MailKit.Net.Imap;
+using MailKit.Net.Smtp;
+using MailKit.Search;
+using MailKit.Security;
+using MimeKit;
+
+namespace GalriVo.ViewModels;
+
+public partial class MainViewModel : ObservableObject
+{
+    /// <summary>
+    /// The toolkit generates a public property named after each field, minus the underscore,
+    /// raising change notifications for binding.
+    /// </summary>
+    [ObservableProperty]
+    private bool _apiEnabled;
+
+    [ObservableProperty]
+    private int _apiPort;
+
+    [ObservableProperty]
+    private string _apiToken = null!;
+
+    [ObservableProperty]
+    private bool _apiListenAllInterfaces;
+
+    [ObservableProperty]
+    private bool _isRemotePanelExpanded;
+
+    [ObservableProperty]
+    private string _apiStatusLine = null!;
+
+    [ObservableProperty]
+    private string _apiUrlHint = null!;
+
+    [ObservableProperty]
+    private string _tailscaleApiUrl = null!;
+
+    [ObservableProperty]
+    private string _lanApiUrl = null!;
+
+    [ObservableProperty]
+    private string _mobilePwaUrl = null!;
+
+    [ObservableProperty]
+    private string _remoteSetupLine = null!;
+
+    [ObservableProperty]
+    private string _dispatchStatusLine = null!;
+
+    [ObservableProperty]
+    private string _dispatchDetailJson = null!;
+
+    [ObservableProperty]
+    private string _workerDataDir = null!;
+
+    [ObservableProperty]
+    private string _allLogsText = null!;
+
+    /// <summary>
+    /// Kept separately from the log text so the count can be shown without parsing that text.
+    /// </summary>
+    [ObservableProperty]
+    private int _logEntryCount;
+
+    /// <summary>
+    /// Matches a task id anywhere inside free text, since it has no anchors: "T", three
+    /// dash-separated two-digit groups, then an alphanumeric suffix, e.g. "T12-34-56-ab9". The
+    /// leading "T" is case-sensitive.
+    /// </summary>
+    private static readonly System.Text.RegularExpressions.Regex TaskIdInTextRegex = new(
+        @"T\d{2}-\d{2}-\d{2}-[A-Za-z0-9]+",
+        System.Text.RegularExpressions.RegexOptions.Compiled);
+
+    /// <summary>Seed-/Hauptaufgabe in "Detail" vs Prompt-Tags erkennen</summary>
+    private static readonly System.Text.RegularExpressions.Regex SeedMainTaskDetailRegex = new(
+        @"^\s*(Hauptaufgabe|Main task)\s*:",
+        System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+
+    /// <summary>
+    /// The lazy capture with the surrounding \s* trims whitespace inside the tag. Without
+    /// Singleline, a number spread over several lines does not match.
+    /// </summary>
+    private static readonly System.Text.RegularExpressions.Regex DispatchPromptNummerRegex = new(
+        @"<aufgabe-nummer>\s*(.+?)\s*</aufgabe-nummer>",
+        System.Text.RegularExpressions.RegexOptions.Compiled);
+
+    /// <summary>
+    /// Same rules as the number tag: the captured subject is trimmed and must sit on one line.
+    /// </summary>
+    private static readonly System.Text.RegularExpressions.Regex DispatchPromptBetreffRegex = new(
+        @"<aufgabe-betreff>\s*(.+?)\s*</aufgabe-betreff>",
+        System.Text.RegularExpressions.RegexOptions.Compiled);
+
+    /// <summary>
+    /// Null means no archived task is selected.
+    /// </summary>
+    [ObservableProperty]
+    private TaskCardViewModel? _selectedArchivedTask;
+
+    [ObservableProperty]
+    private string _archiveDetailTitle = null!;
+
+    [ObservableProperty]
+    private string _archiveDetailMeta = null!;
+
+    [ObservableProperty]
+    private string _archiveDetailResult = null!;
+
+    [ObservableProperty]
+    private string _archiveDetailLog = null!;
+
+    /// <summary>RAG-/Wissenspeicher-Analytik als eigene MainView-Seite</summary>
+    [ObservableProperty]
+    private bool _isRagAnalyticsPage;
+
+    [ObservableProperty]
+    private bool _isChatPage;
+
+    [ObservableProperty]
+    private bool _isMehrNavExpanded;
+
+    [ObservableProperty]
+    private bool _isToolsNavExpanded;
+
+    [ObservableProperty]
+    private bool _isEinstellungenNavExpanded;
+
+    [ObservableProperty]
+    private bool _isToolsNavActive;
+
+    [ObservableProperty]
+    private bool _isEinstellungenNavActive;
+
+    [ObservableProperty]
+    private WerkzeugTool? _selectedWerkzeug;
+
+    /// <summary>
+    /// Savings figures are recomputed only when this page is switched on, so they are fresh each
+    /// time it opens; switching the page off leaves them untouched.
+    /// </summary>
+    partial void OnIsRagAnalyticsPageChanged(bool value)
+    {
+        if (!value)
+        {
+            return;
+        }
+
+        RefreshRagAnalyticsDisplays();
+    }
+
+    [ObservableProperty]
+    private string _ragExternalSinceDisplay = null!;
+
+    [ObservableProperty]
+    private string _ragTotalSavedDisplay = null!;
+
+    [ObservableProperty]
+    private string _ragAvgPctDisplay = null!;
+
+    [ObservableProperty]
+    private string _ragTotalUsedDisplay = null!;
+
+    [ObservableProperty]
+    private string _ragSearchCountDisplay = null!;
+}

@@ -1,0 +1,69 @@
+using System.Net.Http;
+using System.Speech.Synthesis;
+using System.Text.Json;
+using System.Windows;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using GalriVo.Models;
+using Microsoft.Web.WebView2.Core;
+
+namespace GalriVo.ViewModels;
+
+public partial class MainViewModel : ObservableObject
+{
+    /// <summary>
+    /// The toolkit generates a public property from each field here, named without the underscore
+    /// and starting with a capital letter. Bindings must use that generated name, and the class
+    /// must stay partial so the generated code can be merged in.
+    /// </summary>
+    [ObservableProperty] private string _ragCsvImportHintDisplay = "";
+    [ObservableProperty] private string _promptCompilerInput = "";
+    [ObservableProperty] private string _promptCompilerOutput = "";
+    [ObservableProperty] private string _promptCompilerStatus = "Bereit";
+    [ObservableProperty] private string _promptCompilerMetaDisplay = "Bereit";
+    [ObservableProperty] private bool _isPromptCompilerRunning;
+    /// <summary>
+    /// This starts as null, so code that reads it must handle the case where no level is chosen
+    /// yet.
+    /// </summary>
+    [ObservableProperty] private CompileSecurityLevelOption? _selectedCompileSecurityLevel;
+    [ObservableProperty] private string _compileSecurityLevelHint = "";
+    [ObservableProperty] private string _youTubeTranscriptUrl = "";
+    [ObservableProperty] private string _youTubeTranscriptLanguage = "de";
+    [ObservableProperty] private string _youTubeTranscriptModel = "base";
+    [ObservableProperty] private string _youTubeTranscriptSourceKind = "";
+    [ObservableProperty] private string _youTubeTranscriptSaveTitle = "";
+    [ObservableProperty] private string _youTubeTranscriptStatus = "Bereit. Bitte eine YouTube-URL eingeben.";
+    [ObservableProperty] private string _youTubeTranscriptLog = "";
+    [ObservableProperty] private string _youTubeTranscriptPreview = "";
+    [ObservableProperty] private string _youTubeTranscriptFileInfo = "Zuletzt gespeichertes Transkript: kein gültiger Dateipfad.";
+    [ObservableProperty] private bool _isYouTubeTranscriptRunning;
+    [ObservableProperty] private string _youTubeTranscriptArchiveStatus = "Verwaltung bereit. Tagging-Unterpunkt folgt.";
+    [ObservableProperty] private string _promptCompilerHistoryHint = "";
+    /// <summary>
+    /// This starts as null until the user picks an archive entry.
+    /// </summary>
+    [ObservableProperty] private YouTubeTranscriptArchiveItemViewModel? _selectedYouTubeTranscriptArchiveItem;
+    [ObservableProperty] private string _textToSpeechInput = "Hallo Alex, Windows Speech Test ist aktiv.";
+    /// <summary>
+    /// This is nullable and starts empty, so empty and null both have to be treated as no chosen
+    /// voice.
+    /// </summary>
+    [ObservableProperty] private string? _selectedTextToSpeechVoice = "";
+    /// <summary>
+    /// This starts at 0 because an int field defaults to zero.
+    /// </summary>
+    [ObservableProperty] private int _textToSpeechRate;
+    [ObservableProperty] private string _textToSpeechStatus = "Bereit. Bitte Text eingeben und sprechen.";
+    [ObservableProperty] private string _textToSpeechFileInfo = "Zuletzt erzeugte WAV-Datei: noch keine.";
+    [ObservableProperty] private bool _isTextToSpeechRunning;
+    [ObservableProperty] private string? _textToSpeechLastOutputPath = "";
+    /// <summary>
+    /// The two page flags are separate bools that both start false, so nothing here stops both from
+    /// being true at once.
+    /// </summary>
+    [ObservableProperty] private bool _isDelegationsPage;
+    [ObservableProperty] private bool _isTranscriptPage;
+    [ObservableProperty] private string _hostingerDeployStatus = "Bereit. Hostinger FTP ist noch nicht konfiguriert.";
+    [ObservableProperty] private string _hostingerDeployLog = "";
+}

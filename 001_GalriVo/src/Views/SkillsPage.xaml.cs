@@ -1,0 +1,11 @@
+using GalriVo.Services;
+
+namespace GalriVo.Views;
+
+public partial class SkillsPage
+{
+    public SkillsPage()
+    {
+        InitializeComponent();
+    }
+}

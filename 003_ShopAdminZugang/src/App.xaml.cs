@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace ShopAdminZugang;
+
+public partial class App : Application
+{
+}
