@@ -1,4 +1,45 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
 namespace GalriVo.Models;
+
+/// <summary>One task on the board; BoardStore writes it camelCase, so the JSON names follow the properties.</summary>
+public sealed class AgentTask
+{
+    public string Id { get; set; } = "";
+    public string Project { get; set; } = "";
+    public string Title { get; set; } = "";
+    public string Description { get; set; } = "";
+    public string DoneWhen { get; set; } = "";
+
+    /// <summary>One of the <see cref="BoardStatuses"/> strings.</summary>
+    public string Status { get; set; } = BoardStatuses.Inbox;
+
+    /// <summary>1 (highest) to 9; callers clamp.</summary>
+    public int Priority { get; set; }
+
+    public string? Constraints { get; set; }
+    public List<TaskAcceptanceCriterion> AcceptanceCriteria { get; set; } = new();
+    public DateTime CreatedUtc { get; set; }
+    public DateTime UpdatedUtc { get; set; }
+    public List<string> Log { get; set; } = new();
+
+    /// <summary>Written by the agent when it finishes (see BoardStore.BuildCursorPrompt).</summary>
+    public string? Result { get; set; }
+
+    /// <summary>
+    /// Fields this class does not know (e.g. a legacy projectId) survive a load and save.
+    /// </summary>
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement>? ExtensionData { get; set; }
+}
+
+public sealed class TaskAcceptanceCriterion
+{
+    public string Label { get; set; } = "";
+    public bool Required { get; set; } = true;
+    public bool Completed { get; set; }
+}
 
 public static class BoardStatuses
 {

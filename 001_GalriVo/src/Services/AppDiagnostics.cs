@@ -163,7 +163,7 @@ public static class AppDiagnostics
 
         report.AppendLine("MAIL-ABRUFZEITEN");
         report.AppendLine(new string('-', 40));
-        MailFetchTimingDiagnostics.AppendBugReportSection(report, messageLoadLog: null);
+        MailFetchTimingDiagnostics.AppendBugReportSection(report, logPath: null);
         report.AppendLine();
 
         report.AppendLine("SITZUNGS-PROTOKOLL");

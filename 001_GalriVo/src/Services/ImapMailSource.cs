@@ -460,7 +460,7 @@ public sealed class ImapMailSource : IMailSource, IMailTrashSource
             uid.Id,
             folderFullName,
             CountAttachmentParts(summary.Body),
-            uidValidity: uidValidity);
+            UidValidity: uidValidity);
     }
 
     /// <summary>

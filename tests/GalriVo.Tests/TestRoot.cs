@@ -1,0 +1,38 @@
+using System.Runtime.CompilerServices;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace GalriVo.Tests;
+
+/// <summary>
+/// The program reads its folders from the environment (LORBERO_BOARD_ROOT, the home folder), so
+/// every test runs against a fresh temporary folder and never against the user's own data. The
+/// variables are process-wide, hence no parallel tests.
+/// </summary>
+public class TestRoot : IDisposable
+{
+    private static readonly string Home = Directory.CreateTempSubdirectory("galrivo-home-").FullName;
+
+    [ModuleInitializer]
+    internal static void UseTemporaryHome()
+    {
+        Environment.SetEnvironmentVariable("HOME", Home);
+        Environment.SetEnvironmentVariable("USERPROFILE", Home);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+    }
+
+    public string Root { get; } = Directory.CreateTempSubdirectory("galrivo-").FullName;
+    public string BoardRoot => Path.Combine(Root, "board");
+
+    public TestRoot()
+    {
+        Environment.SetEnvironmentVariable("LORBERO_BOARD_ROOT", BoardRoot);
+    }
+
+    public virtual void Dispose()
+    {
+        Environment.SetEnvironmentVariable("LORBERO_BOARD_ROOT", null);
+        try { Directory.Delete(Root, true); } catch (IOException) { }
+    }
+}
