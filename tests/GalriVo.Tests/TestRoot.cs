@@ -20,6 +20,10 @@ public class TestRoot : IDisposable
         Environment.SetEnvironmentVariable("USERPROFILE", Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(Home, true); } catch (IOException) { }
+        };
     }
 
     public string Root { get; } = Directory.CreateTempSubdirectory("galrivo-").FullName;

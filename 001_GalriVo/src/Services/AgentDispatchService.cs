@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Text;
 using System.Text.Json;
 using GalriVo.Models;
 
@@ -31,4 +32,26 @@ public static class AgentDispatchService
 
     public static bool IsActiveDispatch([NotNullWhen(true)] AgentDispatch? dispatch) =>
         dispatch is { Status: "dispatched" or "running" };
+
+    /// <summary>The agent's prompt: BoardStore.BuildCursorPrompt plus the task's constraints and acceptance criteria.</summary>
+    public static string BuildPrompt(AgentTask task)
+    {
+        var sb = new StringBuilder(BoardStore.BuildCursorPrompt(task));
+        if (!string.IsNullOrWhiteSpace(task.Constraints))
+        {
+            sb.Append("\r\nEinschränkungen:\r\n").Append(task.Constraints.Trim()).Append("\r\n");
+        }
+        if (task.AcceptanceCriteria.Count > 0)
+        {
+            sb.Append("\r\nAkzeptanzkriterien:\r\n");
+            foreach (var criterion in task.AcceptanceCriteria)
+            {
+                sb.Append(criterion.Completed ? "- [x] " : "- [ ] ")
+                    .Append(criterion.Label)
+                    .Append(criterion.Required ? "" : " (optional)")
+                    .Append("\r\n");
+            }
+        }
+        return sb.ToString();
+    }
 }
