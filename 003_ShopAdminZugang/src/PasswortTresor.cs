@@ -113,5 +113,5 @@ public static class PasswortTresor
     private static extern void CredFree(IntPtr cred);
 
     [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern bool CredDeleteW(string target, uint type, uint flags);
+    internal static extern bool CredDeleteW(string target, uint type, uint flags);
 }

@@ -5,7 +5,7 @@ namespace GalriVo.Services;
 /// </summary>
 public interface IUmzugsZugangStore
 {
-    UmzugsZugang Read(string target);
+    UmzugsZugang? Read(string target);
 
     void Write(string target, UmzugsZugang value);
 
