@@ -4,4 +4,6 @@ namespace GalriVo.Services;
 public static class BoardOperations
 {
     public static event Action? BoardChanged;
+
+    internal static void NotifyBoardChanged() => BoardChanged?.Invoke();
 }
