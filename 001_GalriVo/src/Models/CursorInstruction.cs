@@ -14,6 +14,20 @@ public sealed class InstructionBundle
     public List<InstructionBundleEntry> Entries { get; set; } = [];
 }
 
+/// <summary>
+/// One exported instruction: RelativePath is taken from the user folder for General entries and
+/// from the project folder (found again by ProjectId) for Project entries.
+/// </summary>
+public sealed class InstructionBundleEntry
+{
+    public string Name { get; set; } = "";
+    public InstructionScope Scope { get; set; }
+    public InstructionKind Kind { get; set; }
+    public string? ProjectId { get; set; }
+    public string RelativePath { get; set; } = "";
+    public string Content { get; set; } = "";
+}
+
 public sealed class CursorInstruction
 {
     public string Id { get; set; } = "";
@@ -31,9 +45,9 @@ public sealed class CursorInstruction
     public DateTime? LastModifiedUtc { get; set; }
 
     /// <summary>
-    /// Every scope other than Global is shown as "Projekt".
+    /// Every scope other than General is shown as "Projekt".
     /// </summary>
-    public string ScopeLabel => Scope == InstructionScope.Global ? "Allgemein" : "Projekt";
+    public string ScopeLabel => Scope == InstructionScope.General ? "Allgemein" : "Projekt";
     /// <summary>
     /// Kinds without a case fall back to the enum member name.
     /// </summary>

@@ -96,3 +96,19 @@ public sealed class RagAnalyticsSummary
     /// Summe `max(RAG_TOP_K, RAG_MAX_HITS)` über alle ausgewerteten Suchen.
     public int HypotheticalRulesPerSearchTotal { get; init; }
 }
+
+/// <summary>rag-baseline.json: the measured rules and corpus sizes the searches are compared with.</summary>
+public sealed class RagBaselineDocument
+{
+    [JsonPropertyName("measuredUtc")]
+    public string? MeasuredUtc { get; set; }
+    [JsonPropertyName("method")]
+    public string? Method { get; set; }
+    [JsonPropertyName("rules")]
+    public RagBaselineBlock? Rules { get; set; }
+    [JsonPropertyName("corpus")]
+    public RagBaselineBlock? Corpus { get; set; }
+}
+
+/// <summary>One point of the cumulative savings chart; x runs from 0 to 100 over the searches.</summary>
+public sealed record RagChartPoint(double PercentOfDiagram, int CumulativeTokens);
