@@ -148,6 +148,7 @@ public sealed partial class DelegationProgress
     public TimeSpan? TypicalDurationLow { get; set; }
     /// <summary>Obere Schaetzung (75 %-Quartil) aus abgeschlossenen Laeufen selber Stufe.</summary>
     public TimeSpan? TypicalDurationHigh { get; set; }
+    public bool HasExperienceSpan => TypicalDurationLow.HasValue && TypicalDurationHigh.HasValue;
     /// <summary>Anzahl abgeschlossener Laeufe mit derselben Model/Level/Rolle/Zugriffsart.</summary>
     public int ExperienceSampleCount { get; set; }
     public string Phase { get; set; } = "unbekannt";

@@ -6,7 +6,7 @@ namespace GalriVo.Services;
 
 public static partial class DispatchWorkerReconciliation
 {
-    private static readonly string WorkerLogPath = Path.Combine(BoardStore.BoardRoot, "dispatch-worker.log");
+    private static string WorkerLogPath => CursorLauncher.WorkerLogPath;
     private static readonly TimeSpan StaleAfter = TimeSpan.FromMinutes(15);
     private static readonly object WorkerLogCacheGate = new();
     private static long _cachedWorkerLogLength = -1;
@@ -65,6 +65,35 @@ public static partial class DispatchWorkerReconciliation
     /// </summary>
     public static string[] ReadTail(int maxLines)
         => ReadWorkerLogLines().Where(line => !string.IsNullOrWhiteSpace(line)).TakeLast(Math.Max(0, maxLines)).ToArray();
+
+    /// <summary>
+    /// Rereads the log only when its length or write time changed since the last read; the
+    /// launcher appends while the board reads, so it is opened shared.
+    /// </summary>
+    private static string[] ReadWorkerLogLines()
+    {
+        lock (WorkerLogCacheGate)
+        {
+            var info = new FileInfo(WorkerLogPath);
+            if (!info.Exists)
+                return Array.Empty<string>();
+            if (info.Length == _cachedWorkerLogLength && info.LastWriteTimeUtc == _cachedWorkerLogWriteUtc)
+                return _cachedWorkerLogLines;
+            try
+            {
+                using var stream = new FileStream(WorkerLogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+                using var reader = new StreamReader(stream);
+                _cachedWorkerLogLines = reader.ReadToEnd().Split('\n').Select(line => line.TrimEnd('\r')).ToArray();
+                _cachedWorkerLogLength = info.Length;
+                _cachedWorkerLogWriteUtc = info.LastWriteTimeUtc;
+            }
+            catch (IOException)
+            {
+                // The last lines read stay in use until the file can be read again.
+            }
+            return _cachedWorkerLogLines;
+        }
+    }
 
     private static int ReconcileStaleOnly(
         BoardDocument board,
