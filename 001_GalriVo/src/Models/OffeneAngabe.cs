@@ -90,3 +90,13 @@ public sealed class OffeneAngabe
     [JsonExtensionData]
     public Dictionary<string, JsonElement>? ExtensionData { get; set; }
 }
+
+/// Die Datei offene-angaben.json; unbekannte Felder bleiben wie bei OffeneAngabe erhalten.
+public sealed class OffeneAngabenDocument
+{
+    [JsonPropertyName("angaben")]
+    public List<OffeneAngabe> Angaben { get; set; } = new();
+
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement>? ExtensionData { get; set; }
+}

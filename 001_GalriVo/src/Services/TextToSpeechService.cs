@@ -232,3 +232,13 @@ public sealed class TextToSpeechRunResult
         ErrorMessage = "Abgebrochen."
     };
 }
+
+/// <summary>An installed voice as offered in the voice combo boxes.</summary>
+public sealed class TtsVoiceOption
+{
+    public string VoiceName { get; init; } = "";
+    public string DisplayName { get; init; } = "";
+    public string Culture { get; init; } = "";
+
+    public override string ToString() => DisplayName;
+}

@@ -140,9 +140,8 @@ public partial class TextReaderViewModel : ObservableObject, IDisposable
         {
             IsPlaying = state == TextReaderPlaybackState.Playing;
             IsPaused = state == TextReaderPlaybackState.Paused;
-            // With repeat on, a Stopped state comes between passes, so the status is left as it
-            // is.
-            if (state == TextReaderPlaybackState.Stopped && !IsRepeatEnabled)
+            // With repeat on, an Idle state comes between passes, so the status is left as it is.
+            if (state == TextReaderPlaybackState.Idle && !IsRepeatEnabled)
                 StatusText = "Bereit.";
         });
     }
