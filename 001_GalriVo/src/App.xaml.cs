@@ -101,7 +101,7 @@ public partial class App : System.Windows.Application
         if (e.Args.Contains("--import-cursor-csv", StringComparer.OrdinalIgnoreCase))
         {
             var rag = RagAnalyticsService.BuildSummary();
-            var result = CursorUsageCsvImporter.TryImportFromDownloads(null, rag.FirstRagEventUtc, force: false);
+            var result = CursorUsageCsvImporter.TryImportFromDownloads(null, rag.FirstRagEventUtc, forceReload: false);
             if (!string.IsNullOrEmpty(result.Error))
             {
                 Console.Error.WriteLine(result.Error);

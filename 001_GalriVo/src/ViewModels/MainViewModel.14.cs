@@ -26,48 +26,6 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private bool _apiEnabled;
 
-    [ObservableProperty]
-    private int _apiPort;
-
-    [ObservableProperty]
-    private string _apiToken = null!;
-
-    [ObservableProperty]
-    private bool _apiListenAllInterfaces;
-
-    [ObservableProperty]
-    private bool _isRemotePanelExpanded;
-
-    [ObservableProperty]
-    private string _apiStatusLine = null!;
-
-    [ObservableProperty]
-    private string _apiUrlHint = null!;
-
-    [ObservableProperty]
-    private string _tailscaleApiUrl = null!;
-
-    [ObservableProperty]
-    private string _lanApiUrl = null!;
-
-    [ObservableProperty]
-    private string _mobilePwaUrl = null!;
-
-    [ObservableProperty]
-    private string _remoteSetupLine = null!;
-
-    [ObservableProperty]
-    private string _dispatchStatusLine = null!;
-
-    [ObservableProperty]
-    private string _dispatchDetailJson = null!;
-
-    [ObservableProperty]
-    private string _workerDataDir = null!;
-
-    [ObservableProperty]
-    private string _allLogsText = null!;
-
     /// <summary>
     /// Kept separately from the log text so the count can be shown without parsing that text.
     /// </summary>
@@ -109,69 +67,23 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private TaskCardViewModel? _selectedArchivedTask;
 
-    [ObservableProperty]
-    private string _archiveDetailTitle = null!;
-
-    [ObservableProperty]
-    private string _archiveDetailMeta = null!;
-
-    [ObservableProperty]
-    private string _archiveDetailResult = null!;
-
-    [ObservableProperty]
-    private string _archiveDetailLog = null!;
-
     /// <summary>RAG-/Wissenspeicher-Analytik als eigene MainView-Seite</summary>
     [ObservableProperty]
     private bool _isRagAnalyticsPage;
 
-    [ObservableProperty]
-    private bool _isChatPage;
-
-    [ObservableProperty]
-    private bool _isMehrNavExpanded;
-
-    [ObservableProperty]
-    private bool _isToolsNavExpanded;
-
-    [ObservableProperty]
-    private bool _isEinstellungenNavExpanded;
-
-    [ObservableProperty]
-    private bool _isToolsNavActive;
-
-    [ObservableProperty]
-    private bool _isEinstellungenNavActive;
-
-    [ObservableProperty]
-    private WerkzeugTool? _selectedWerkzeug;
-
     /// <summary>
     /// Savings figures are recomputed only when this page is switched on, so they are fresh each
-    /// time it opens; switching the page off leaves them untouched.
+    /// time it opens; switching the page off leaves them untouched. The tool visibility follows
+    /// either way.
     /// </summary>
     partial void OnIsRagAnalyticsPageChanged(bool value)
     {
+        NotifyWerkzeugVisibilityChanged();
         if (!value)
         {
             return;
         }
 
-        RefreshRagAnalyticsDisplays();
+        RefreshRagAnalytics();
     }
-
-    [ObservableProperty]
-    private string _ragExternalSinceDisplay = null!;
-
-    [ObservableProperty]
-    private string _ragTotalSavedDisplay = null!;
-
-    [ObservableProperty]
-    private string _ragAvgPctDisplay = null!;
-
-    [ObservableProperty]
-    private string _ragTotalUsedDisplay = null!;
-
-    [ObservableProperty]
-    private string _ragSearchCountDisplay = null!;
 }

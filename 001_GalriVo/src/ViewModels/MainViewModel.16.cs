@@ -17,34 +17,15 @@ public partial class MainViewModel : ObservableObject
     /// must stay partial so the generated code can be merged in.
     /// </summary>
     [ObservableProperty] private string _ragCsvImportHintDisplay = "";
-    [ObservableProperty] private string _promptCompilerInput = "";
-    [ObservableProperty] private string _promptCompilerOutput = "";
-    [ObservableProperty] private string _promptCompilerStatus = "Bereit";
-    [ObservableProperty] private string _promptCompilerMetaDisplay = "Bereit";
-    [ObservableProperty] private bool _isPromptCompilerRunning;
     /// <summary>
     /// This starts as null, so code that reads it must handle the case where no level is chosen
     /// yet.
     /// </summary>
     [ObservableProperty] private CompileSecurityLevelOption? _selectedCompileSecurityLevel;
-    [ObservableProperty] private string _compileSecurityLevelHint = "";
-    [ObservableProperty] private string _youTubeTranscriptUrl = "";
-    [ObservableProperty] private string _youTubeTranscriptLanguage = "de";
-    [ObservableProperty] private string _youTubeTranscriptModel = "base";
-    [ObservableProperty] private string _youTubeTranscriptSourceKind = "";
-    [ObservableProperty] private string _youTubeTranscriptSaveTitle = "";
-    [ObservableProperty] private string _youTubeTranscriptStatus = "Bereit. Bitte eine YouTube-URL eingeben.";
-    [ObservableProperty] private string _youTubeTranscriptLog = "";
-    [ObservableProperty] private string _youTubeTranscriptPreview = "";
-    [ObservableProperty] private string _youTubeTranscriptFileInfo = "Zuletzt gespeichertes Transkript: kein gültiger Dateipfad.";
-    [ObservableProperty] private bool _isYouTubeTranscriptRunning;
-    [ObservableProperty] private string _youTubeTranscriptArchiveStatus = "Verwaltung bereit. Tagging-Unterpunkt folgt.";
-    [ObservableProperty] private string _promptCompilerHistoryHint = "";
     /// <summary>
     /// This starts as null until the user picks an archive entry.
     /// </summary>
     [ObservableProperty] private YouTubeTranscriptArchiveItemViewModel? _selectedYouTubeTranscriptArchiveItem;
-    [ObservableProperty] private string _textToSpeechInput = "Hallo Alex, Windows Speech Test ist aktiv.";
     /// <summary>
     /// This is nullable and starts empty, so empty and null both have to be treated as no chosen
     /// voice.
@@ -54,9 +35,6 @@ public partial class MainViewModel : ObservableObject
     /// This starts at 0 because an int field defaults to zero.
     /// </summary>
     [ObservableProperty] private int _textToSpeechRate;
-    [ObservableProperty] private string _textToSpeechStatus = "Bereit. Bitte Text eingeben und sprechen.";
-    [ObservableProperty] private string _textToSpeechFileInfo = "Zuletzt erzeugte WAV-Datei: noch keine.";
-    [ObservableProperty] private bool _isTextToSpeechRunning;
     [ObservableProperty] private string? _textToSpeechLastOutputPath = "";
     /// <summary>
     /// The two page flags are separate bools that both start false, so nothing here stops both from
@@ -64,6 +42,4 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     [ObservableProperty] private bool _isDelegationsPage;
     [ObservableProperty] private bool _isTranscriptPage;
-    [ObservableProperty] private string _hostingerDeployStatus = "Bereit. Hostinger FTP ist noch nicht konfiguriert.";
-    [ObservableProperty] private string _hostingerDeployLog = "";
 }

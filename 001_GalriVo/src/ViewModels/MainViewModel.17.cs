@@ -11,54 +11,6 @@ namespace GalriVo.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    [ObservableProperty]
-    private bool _isHostingerDeployRunning;
-
-    [ObservableProperty]
-    private bool _isMailPage;
-
-    [ObservableProperty]
-    private OffeneAngabenFilterMode _offeneAngabenFilter;
-
-    [ObservableProperty]
-    private string _offeneAngabenStatus;
-
-    [ObservableProperty]
-    private int _offeneAngabenCountOffen;
-
-    [ObservableProperty]
-    private int _offeneAngabenCountEingetragen;
-
-    [ObservableProperty]
-    private int _offeneAngabenCountUebernommen;
-
-    [ObservableProperty]
-    private int _offeneAngabenCountNichtNoetig;
-
-    [ObservableProperty]
-    private bool _sucheTestAutoFillRunning;
-
-    [ObservableProperty]
-    private string _sucheTestStatus;
-
-    [ObservableProperty]
-    private string _sucheTestReport;
-
-    [ObservableProperty]
-    private string _sucheTestDataPath;
-
-    [ObservableProperty]
-    private string _sucheTestUrl;
-
-    [ObservableProperty]
-    private string _sucheTestBrowseUrl;
-
-    [ObservableProperty]
-    private int _sucheTestWebRevision;
-
-    [ObservableProperty]
-    private bool _sucheTestShowingAuswertung;
-
     /// <summary>
     /// Any change of the usage period rebuilds the usage table from scratch, so the table never
     /// shows rows from an earlier period.
@@ -72,8 +24,7 @@ public partial class MainViewModel : ObservableObject
     partial void OnSelectedBoardItemChanged(object? value)
     {
         SelectedTask = value as TaskCardViewModel;
-        // Choosing a delegation row opens its log at once. A missing log path or file is ignored
-        // silently.
+        // Choosing a delegation row selects its run on the Delegations page.
         if (value is DelegationProgress row)
         {
             OpenAgentRun(row);
@@ -171,8 +122,6 @@ public partial class MainViewModel : ObservableObject
 
     partial void OnSelectedArchivedTaskChanged(TaskCardViewModel? value) => UpdateArchiveDetail(value);
 
-    partial void OnIsRagAnalyticsPageChanged(bool value) => NotifyWerkzeugVisibilityChanged();
-
     partial void OnSelectedWerkzeugChanged(WerkzeugTool value)
     {
         UpdateWerkzeugNavSelection();
@@ -244,174 +193,5 @@ public partial class MainViewModel : ObservableObject
     {
         NotifyOffeneAngabenFilterUi();
         RebuildOffeneAngabenGruppen();
-    }
-
-    [RelayCommand]
-    private void SaveClaudeLimitSnapshot()
-    {
-        // Without a visible sidebar name nothing is stored. The user is asked to open the context
-        // menu first.
-        var localName = ResolveClaudeUsageLocalName();
-        if (string.IsNullOrWhiteSpace(localName))
-        {
-            ClaudeUsageStatus = "In der Claude-Desktop-Seitenleiste ist kein Name erkennbar. Bitte zuerst dein Kontextmenü über deinem Namen öffnen, dann hier noch einmal zur Prüfung klicken.";
-            return;
-        }
-
-        var entry = new ClaudeUsageEntry
-        {
-            Name = localName,
-            Source = "Claude-Desktop-Kontextmenü",
-            SidebarName = localName
-        };
-        // The name is merged into the stored entry list now, while the usage values are only saved
-        // later by a separate user action.
-        _availableClaudeUsageEntries = ClaudeUsageStore.UpsertLocalName(_availableClaudeUsageEntries, localName);
-
-        // The candidate list is replaced with just this single entry.
-        ClaudeUsageCandidates.Clear();
-        ClaudeUsageCandidates.Add(entry);
-        AssignSelectedClaudeEntry(entry,
-            $"Sichtbarer Name „{localName}“ erkannt. Werte bitte erst prüfen und dann mit \"Limit neu laden\" oder \"Als letzten Stand setzen\" speichern.");
-    }
-
-    [RelayCommand]
-    private async Task ReloadAgentUsageAsync()
-    {
-        await LoadAgentUsageAsync();
-    }
-
-    [RelayCommand]
-    private void OpenAgentRun(DelegationProgress? row)
-    {
-        if (row is null || string.IsNullOrWhiteSpace(row.LogPath))
-        {
-            return;
-        }
-
-        // Relative log paths are resolved against the board root, not the working directory.
-        var path = Path.IsPathRooted(row.LogPath)
-            ? row.LogPath
-            : RuntimePaths.Combine(BoardWorkspaceLayout.ResolveBoardRootPath(BoardPath), row.LogPath);
-        if (!File.Exists(path))
-        {
-            return;
-        }
-
-        try
-        {
-            RuntimePaths.StartPath(path);
-            StatusText = "Regie-Log geöffnet: " + row.AgentId;
-        }
-        catch (Exception ex)
-        {
-            StatusText = "Regie-Log konnte nicht geöffnet werden: " + ex.Message;
-        }
-    }
-
-    [RelayCommand]
-    private void OpenRemoteSetup()
-    {
-        if (!ApiServerService.OpenSetupUi(ApiPort))
-        {
-            ApiStatus = RemoteSetupAutoStarted
-                ? $"Browsersoftware-Fernzugriff wird gestartet… Setup-Seite http://localhost:{ApiPort}/setup — nach wenigen Sekunden erneut versuchen."
-                : "Browsersoftware-Fernzugriff ist nicht aktiv. Bitte „APP-Einstellung anwenden“ klicken — der Server wird danach automatisch gestartet.";
-        }
-    }
-
-    [RelayCommand]
-    private void RunAdminRemoteSetup()
-    {
-        try
-        {
-            var scriptPath = ResolveRemoteSetupScriptPath();
-            if (!File.Exists(scriptPath))
-            {
-                ApiStatus = "remote-setup.bat wurde nicht gefunden. Browsersoftware-Fernzugriff prüfen.";
-                return;
-            }
-
-            // Old exit files are removed before launch, so any that appear later belong to this
-            // run.
-            CleanRemoteSetupExitFiles();
-            RuntimePaths.StartPath(scriptPath);
-            ApiStatus = "remote-setup.bat als Administrator gestartet (oder UAC-Dialog). Danach \"Browsersoftware-Fernzugriff prüfen\".";
-        }
-        catch (Exception ex)
-        {
-            ApiStatus = "Administrator-Skript konnte nicht gestartet werden: " + ex.Message;
-        }
-    }
-
-    [RelayCommand]
-    private void BuildHostingerPackage()
-    {
-        HostingerConnectionStatus = "Bitte nutze stattdessen die Buttons \"Alles auf Hostinger arbeiten\", \"Status prüfen\", \"Abgleichen\" oder \"Veröffentlichen\". Das Erstellen des lokalen Hosting-Pakets ist entfallen — der Abgleich und das Hochladen erfolgen direkt gegen Hostinger.";
-    }
-
-    [RelayCommand]
-    private void CopyMobilePwaUrl()
-    {
-        var url = BuildPhonePwaUrl();
-        if (string.IsNullOrWhiteSpace(url))
-        {
-            HostingerConnectionStatus = "Phone-PWA-URL konnte nicht erstellt werden.";
-            return;
-        }
-
-        Clipboard.SetText(url);
-        HostingerConnectionStatus = "Phone-PWA-URL in die Zwischenablage kopiert: " + url;
-    }
-
-    [RelayCommand]
-    private void RegenerateApiToken()
-    {
-        // A new token is saved right away. Devices set up with the old token have to be updated.
-        ApiToken = ApiTokenGenerator.Generate();
-        SaveApiTokenToConfig(ApiToken);
-        ApiStatus = "Neuer Token erzeugt und gespeichert. Bitte aktualisierte Setup-Link oder Token auf allen Geraeten eintragen.";
-    }
-
-    [RelayCommand]
-    private void CopyApiToken()
-    {
-        if (string.IsNullOrWhiteSpace(ApiToken))
-        {
-            ApiStatus = "Noch kein Token vorhanden — erst „Browsersoftware-Fernzugriff neu starten“.";
-            return;
-        }
-
-        Clipboard.SetText(ApiToken);
-        ApiStatus = "API-Token in die Zwischenablage kopiert.";
-    }
-
-    [RelayCommand]
-    private void OpenMobilePwaFolder()
-    {
-        try
-        {
-            var url = BuildPhonePwaUrl();
-            var folderUrl = HostingerMobileAccessUrl;
-            // The URL is cut after its last slash, so the folder is opened instead of the file.
-            // Example: ".../app/index.html" becomes ".../app/". If the URL cannot be built, the
-            // configured mobile access URL is used instead.
-            if (!string.IsNullOrWhiteSpace(url))
-            {
-                folderUrl = url[..(url.LastIndexOf('/') + 1)];
-            }
-
-            RuntimePaths.StartPath(folderUrl);
-        }
-        catch (Exception ex)
-        {
-            HostingerConnectionStatus = "Hinweis: " + ex.Message;
-        }
-    }
-
-    [RelayCommand]
-    private void GoToBoard()
-    {
-        WindowTitle = BoardWindowTitle();
     }
 }

@@ -9,15 +9,10 @@ namespace GalriVo.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    [ObservableProperty] private bool _agentUsageReloadEnabled = true;
     [ObservableProperty] private string _agentUsageClaudeStatus = "";
     [ObservableProperty] private string _agentUsageCodexStatus = "";
     [ObservableProperty] private string _agentUsageClaudeCalibration = "";
     [ObservableProperty] private string _agentUsageCodexCalibration = "";
-    [ObservableProperty] private string _agentUsageFooter = "";
-    [ObservableProperty] private string _agentUsageClaudeFuenfStdInput = "";
-    [ObservableProperty] private string _agentUsageClaudeWocheInput = "";
-    [ObservableProperty] private string _agentUsageClaudeInputError = "";
     /// <summary>
     /// Snapshots of Claude limits backing the usage table; replaced as a whole rather than bound
     /// directly to the view.
@@ -70,8 +65,6 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     public IReadOnlyList<string> Projects { get; } = BoardProjects.All;
 
-    [ObservableProperty] private string _summaryText = "";
-    [ObservableProperty] private string _newTitle = "";
     [ObservableProperty] private string _newDescription = "";
     [ObservableProperty] private string _newDoneWhen = "";
     [ObservableProperty] private string _selectedProject = "General";
@@ -79,22 +72,11 @@ public partial class MainViewModel : ObservableObject
     /// Default priority for new tasks is 3.
     /// </summary>
     [ObservableProperty] private int _newPriority = 3;
-    [ObservableProperty] private string _newConstraints = "";
-    [ObservableProperty] private string _newAcceptanceCriterionInput = "";
     [ObservableProperty] private string _chatTaskIdDisplay = "Entwurf";
     [ObservableProperty] private string _chatTaskSummary = "Aufgabe anlegen → Grounding → Cursor → Prüfung → Board-Fertig";
     public ObservableCollection<TaskAcceptanceCriterionViewModel> AcceptanceCriteria { get; } = new();
     public ObservableCollection<TaskPipelineStepViewModel> ChatPipelineSteps { get; } = new();
 
-    [ObservableProperty] private string _detailTitle = "";
-    [ObservableProperty] private string _detailProject = "";
-    [ObservableProperty] private string _detailDescription = "";
-    [ObservableProperty] private string _detailDoneWhen = "";
-    [ObservableProperty] private string _detailLog = "";
-    [ObservableProperty] private string _projectDetailName = "";
-    [ObservableProperty] private string _projectDetailMeta = "";
-    [ObservableProperty] private string _projectDetailDescription = "";
-    [ObservableProperty] private string _projectDetailFeatures = "";
     [ObservableProperty] private string _projectDetailLastWorked = "";
     [ObservableProperty] private string _projectDetailLastEdited = "";
     [ObservableProperty] private string _projectDetailNotes = "";
@@ -112,7 +94,7 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private string _instructionDetailPath = "";
     [ObservableProperty] private string _instructionsSummary = "";
     [ObservableProperty]
-    private NavItemViewModel _selectedNavItem = NavItemViewModel.Haupt.First(n => n.Section == BoardNavSection.Board);
+    private NavItemViewModel? _selectedNavItem = NavItemViewModel.Haupt.First(n => n.Section == BoardNavSection.Board);
     [ObservableProperty] private string _pageTitle = "Board";
     [ObservableProperty] private string _pageSubtitle = "";
     [ObservableProperty] private bool _showDispatchAction = true;
@@ -144,12 +126,10 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private string _ragAvgPctDisplay = "—";
     [ObservableProperty] private string _ragTotalUsedDisplay = "—";
     [ObservableProperty] private string _ragSearchCountDisplay = "0";
-    [ObservableProperty] private string _ragAnalyticsSubtitle = "";
     [ObservableProperty] private string _ragRulesBaselineDisplay = "—";
     [ObservableProperty] private string _ragCorpusBaselineDisplay = "—";
     [ObservableProperty] private string _ragMethodologyText = "";
     [ObservableProperty] private string _ragChartEmptyHint = "Noch keine Messdaten";
-    [ObservableProperty] private string _ragOverallSavedPctDisplay = "—";
     [ObservableProperty] private string _ragOverallHeadlineDisplay = "";
     [ObservableProperty] private string _ragOverallDetailDisplay = "";
     [ObservableProperty] private string _ragCursorSessionsDisplay = "—";
@@ -159,7 +139,6 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private string _ragInternalOverviewDetail = "";
     [ObservableProperty] private string _ragInternalCorpusShareDisplay = "—";
     [ObservableProperty] private string _ragSinceIntegrationDisplay = "";
-    [ObservableProperty] private string _ragExternalTokensInput = "";
     [ObservableProperty] private string _ragGlobalExternalDisplay = "0 T";
     [ObservableProperty] private string _ragGlobalLocalUsedDisplay = "0 T";
     [ObservableProperty] private string _ragGlobalAllInDisplay = "0 T";
@@ -170,7 +149,6 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private string _ragGlobalPeriodTitleDisplay = "";
     [ObservableProperty] private string _ragGlobalPeriodDetailDisplay = "";
     [ObservableProperty] private string _ragExternalHintDisplay = "";
-    [ObservableProperty] private string _ragCsvImportHintDisplay = "";
     [ObservableProperty] private string _promptCompilerInput = "";
     [ObservableProperty] private string _promptCompilerOutput = "";
     [ObservableProperty] private string _promptCompilerStatus = "Roh-Frage eingeben, kompilieren, in Cursor einfügen (Strg+V).";
@@ -327,7 +305,7 @@ public partial class MainViewModel : ObservableObject
         UpdatePageChrome(SelectedNavItem?.Section ?? BoardNavSection.Board);
         // The host is started last, after the settings above are loaded into the properties it
         // reads.
-        ApplyApiFromSettings(startHost: true);
+        ApplyApiFromSettings(startOnly: true);
     }
 
     private void OnBoardChangedFromApi()

@@ -378,7 +378,7 @@ public partial class MainViewModel : ObservableObject
         {
             UpdatePageChrome(BoardNavSection.Dispatch);
             if (Application.Current.MainWindow is MainWindow dispatchWindow)
-                dispatchWindow.ScrollNavGroupIntoView(item.Group);
+                dispatchWindow.ScrollNavGroupIntoView(item.Group ?? WerkzeugNavGroup.Einstellungen);
             return;
         }
 
@@ -389,7 +389,7 @@ public partial class MainViewModel : ObservableObject
             if (GeneralInstructions.Count == 0 && ProjectInstructions.Count == 0)
                 RefreshInstructions();
             if (Application.Current.MainWindow is MainWindow skillsWindow)
-                skillsWindow.ScrollNavGroupIntoView(item.Group);
+                skillsWindow.ScrollNavGroupIntoView(item.Group ?? WerkzeugNavGroup.Einstellungen);
             return;
         }
 
@@ -411,7 +411,7 @@ public partial class MainViewModel : ObservableObject
             RefreshTextToSpeechPanel();
 
         if (Application.Current.MainWindow is MainWindow mainWindow)
-            mainWindow.ScrollNavGroupIntoView(item.Group);
+            mainWindow.ScrollNavGroupIntoView(item.Group ?? WerkzeugNavGroup.Einstellungen);
     }
 
     private void UpdateWerkzeugNavSelection()
@@ -570,14 +570,14 @@ public partial class MainViewModel : ObservableObject
     {
         var summary = RagAnalyticsService.BuildSummary();
         // The first RAG event time is passed as the lower bound for imported usage; if nothing
-        // matches, a rescan with the wider inclusive range may be offered.
+        // changed, a forced rescan may be offered.
         var result = CursorUsageCsvImporter.TryImportDiscovered(summary.FirstRagEventUtc);
         ApplyCursorUsageImportResult(
             result,
             summary,
-            allowWideInclusiveFallback: true,
-            rescanWithWideFallback: () =>
-                CursorUsageCsvImporter.TryImportDiscovered(summary.FirstRagEventUtc, wideInclusiveFallback: true));
+            allowForceReload: true,
+            forceReloadImport: () =>
+                CursorUsageCsvImporter.TryImportDiscovered(summary.FirstRagEventUtc, forceReload: true));
     }
 
     [RelayCommand]
@@ -602,7 +602,7 @@ public partial class MainViewModel : ObservableObject
             return;
 
         var summary = RagAnalyticsService.BuildSummary();
-        // Picked files are imported and merged into the archive, while the wider fallback rescans
+        // Picked files are imported and merged into the archive, while the forced reload rescans
         // only the archive rather than the picked files again.
         var result = CursorUsageCsvImporter.ImportNewFilesAndMergeArchive(
             dialog.FileNames,
@@ -610,9 +610,9 @@ public partial class MainViewModel : ObservableObject
         ApplyCursorUsageImportResult(
             result,
             summary,
-            allowWideInclusiveFallback: true,
-            rescanWithWideFallback: () =>
-                CursorUsageCsvImporter.TryImportFromArchive(summary.FirstRagEventUtc, wideInclusiveFallback: true));
+            allowForceReload: true,
+            forceReloadImport: () =>
+                CursorUsageCsvImporter.TryImportFromArchive(summary.FirstRagEventUtc, forceReload: true));
     }
 
     public void ImportCursorUsageCsvDropped(string[] filePaths)
@@ -625,8 +625,8 @@ public partial class MainViewModel : ObservableObject
         ApplyCursorUsageImportResult(
             result,
             summary,
-            allowWideInclusiveFallback: true,
-            rescanWithWideFallback: () =>
-                CursorUsageCsvImporter.TryImportFromArchive(summary.FirstRagEventUtc, wideInclusiveFallback: true));
+            allowForceReload: true,
+            forceReloadImport: () =>
+                CursorUsageCsvImporter.TryImportFromArchive(summary.FirstRagEventUtc, forceReload: true));
     }
 }

@@ -62,9 +62,9 @@ public partial class MainViewModel : ObservableObject
                 if (answer == MessageBoxResult.Yes)
                 {
                     // Without a caller-supplied reload, the default rescans discovered folders
-                    // from the first RAG event with forceFromCutoff true, which bypasses the
+                    // from the first RAG event with forceReload true, which bypasses the
                     // unchanged check that produced this branch.
-                    forceReloadImport ??= () => CursorUsageCsvImporter.TryImportDiscovered(summary.FirstRagEventUtc, forceFromCutoff: true, paths: null);
+                    forceReloadImport ??= () => CursorUsageCsvImporter.TryImportDiscovered(summary.FirstRagEventUtc, forceReload: true, extraSearchDir: null);
                     var forced = forceReloadImport();
                     // The recursive call passes allowForceReload false, so a forced import that
                     // again reports unchanged shows no second prompt and just rebuilds analytics;
@@ -99,7 +99,7 @@ public partial class MainViewModel : ObservableObject
     {
         try
         {
-            var result = CursorUsageCsvImporter.TryImportDiscovered(firstRagEventUtc, forceFromCutoff: false, paths: null);
+            var result = CursorUsageCsvImporter.TryImportDiscovered(firstRagEventUtc, forceReload: false, extraSearchDir: null);
             if (result.Imported)
             {
                 AppDiagnostics.Log("RAG", $"Cursor-CSV auto-import: {result.TokensSinceCutoff:N0} T aus {string.Join(", ", result.SourceFiles)}");
@@ -395,7 +395,7 @@ public partial class MainViewModel : ObservableObject
     /// Resolution order: the selected card, then the active chat task, then, only when autoSaveChat
     /// is set and some chat input exists, a newly saved chat task. Returns null when none applies.
     /// </summary>
-    private AgentTask? ResolveDispatchTask(bool autoSaveChat)
+    private AgentTask? ResolveDispatchTask(bool autoSaveChat = false)
     {
         if (SelectedTask != null)
         {
@@ -591,7 +591,7 @@ public partial class MainViewModel : ObservableObject
                 return;
             }
 
-            if (!DispatchQueueService.TryDispatchNext(_board, out var message, synchronizeBoard: true))
+            if (!DispatchQueueService.TryDispatchNext(_board, out var message, requireIdle: true))
             {
                 return;
             }

@@ -632,11 +632,11 @@ public partial class MainViewModel : ObservableObject
         {
             var werkzeugTitle = SelectedWerkzeug switch
             {
-                WerkzeugTool.AgentMail
-                    or WerkzeugTool.AgentSearch
-                    or WerkzeugTool.AgentLocalSetup
-                    or WerkzeugTool.AgentLocalSession
-                    or WerkzeugTool.AgentLocalDoctor => "Tools",
+                WerkzeugTool.OffeneAngaben
+                    or WerkzeugTool.YouTubeTranscript
+                    or WerkzeugTool.TextToSpeech
+                    or WerkzeugTool.HostingerDeploy
+                    or WerkzeugTool.SucheTest => "Tools",
                 _ => "Einstellungen",
             };
             PageTitle = werkzeugTitle;

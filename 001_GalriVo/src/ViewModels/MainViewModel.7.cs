@@ -252,7 +252,7 @@ public partial class MainViewModel : ObservableObject
 
             // The page subtitle is refreshed only when the RAG analytics tool is the one on
             // screen.
-            if (IsRagAnalyticsPage && SelectedWerkzeug == WerkzeugTool.RagAnalytik)
+            if (IsRagAnalyticsPage && SelectedWerkzeug == WerkzeugTool.TokenRag)
                 ApplyWerkzeugPageSubtitle();
 
             RagChartEmptyHint = summary.SearchCount == 0

@@ -20,81 +20,6 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private string? _activeChatTaskId;
 
-    /// <summary>
-    /// Fingerprint of the resolved input of the last successful compile; null means the shown
-    /// output is not tied to the current input.
-    /// </summary>
-    private string? _compiledInputFingerprint;
-    private CancellationTokenSource? _youtubeTranscriptCts;
-    private CancellationTokenSource? _promptCompilerCts;
-
-    private BoardDocument _board = new();
-
-    [ObservableProperty]
-    private TaskCardViewModel? _selectedTask;
-
-    [ObservableProperty]
-    private string? _summaryText;
-
-    [ObservableProperty]
-    private NavItemViewModel? _selectedNavItem;
-
-    [ObservableProperty]
-    private string? _promptCompilerInput;
-
-    [ObservableProperty]
-    private string? _promptCompilerOutput;
-
-    [ObservableProperty]
-    private string? _promptCompilerStatus;
-
-    [ObservableProperty]
-    private string? _promptCompilerMetaDisplay;
-
-    [ObservableProperty]
-    private bool _isPromptCompilerRunning;
-
-    [ObservableProperty]
-    private CompileSecurityLevelOption? _selectedCompileSecurityLevel;
-
-    [ObservableProperty]
-    private string? _youTubeTranscriptUrl;
-
-    [ObservableProperty]
-    private string? _youTubeTranscriptLanguage;
-
-    [ObservableProperty]
-    private string? _youTubeTranscriptModel;
-
-    [ObservableProperty]
-    private string? _youTubeTranscriptSourceKind;
-
-    [ObservableProperty]
-    private string? _youTubeTranscriptSaveTitle;
-
-    [ObservableProperty]
-    private string? _youTubeTranscriptStatus;
-
-    [ObservableProperty]
-    private string? _youTubeTranscriptLog;
-
-    [ObservableProperty]
-    private string? _youTubeTranscriptPreview;
-
-    [ObservableProperty]
-    private string? _youTubeTranscriptFileInfo;
-
-    [ObservableProperty]
-    private bool _isYouTubeTranscriptRunning;
-
-    [ObservableProperty]
-    private string? _youTubeTranscriptArchiveStatus;
-
-    [ObservableProperty]
-    private string? _promptCompilerHistoryHint;
-
-    [ObservableProperty]
-    private YouTubeTranscriptArchiveItemViewModel? _selectedYouTubeTranscriptArchiveItem;
 
     [RelayCommand(CanExecute = nameof(CanCompilePrompt))]
     private async Task CompilePromptAsync()
@@ -133,7 +58,7 @@ public partial class MainViewModel : ObservableObject
             if (!string.Equals(chatSessionBefore, _activeChatTaskId, StringComparison.OrdinalIgnoreCase))
                 PromptCompilerDraftStore.Save(_activeChatTaskId, rawInput);
 
-            var dispatchTask = ResolveDispatchTask(createIfMissing: false);
+            var dispatchTask = ResolveDispatchTask(autoSaveChat: false);
             var levelId = SelectedCompileSecurityLevel?.Id ?? CompileSecuritySettingsStore.LoadLevel();
 
             // The fingerprint is built from the input resolved against the dispatch task, while

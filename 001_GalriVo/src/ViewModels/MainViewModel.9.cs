@@ -33,7 +33,7 @@ namespace GalriVo.ViewModels
                 taskId = "";
 
                 AgentTask? task;
-                if (options.Target == TranscriptDispatchTarget.Existing)
+                if (options.Target == TranscriptDispatchTarget.ExistingTask)
                 {
                     if (string.IsNullOrWhiteSpace(options.ExistingTaskId))
                     {

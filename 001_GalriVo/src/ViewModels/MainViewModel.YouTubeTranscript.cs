@@ -128,7 +128,7 @@ public partial class MainViewModel
             YouTubeTranscriptSourceKind = "whisper";
             // autoSave true separates this automatic archiving from the manual save command, which
             // passes no transcript path.
-            SaveTranscriptToArchive(result.Preview, result.TranscriptPath, autoSave: true);
+            SaveTranscriptToArchive(result.Preview, result.TranscriptPath, auto: true);
             AppDiagnostics.Log("TRANSCRIPT", $"YouTube-Transkript fertig: {result.TranscriptPath}");
         }
         catch (Exception ex)
@@ -204,7 +204,7 @@ public partial class MainViewModel
             return;
         }
 
-        SaveTranscriptToArchive(YouTubeTranscriptPreview, transcriptPath: null, autoSave: false);
+        SaveTranscriptToArchive(YouTubeTranscriptPreview, sourceFilePath: null, auto: false);
     }
 
     [RelayCommand]
@@ -342,7 +342,7 @@ public partial class MainViewModel
     public IReadOnlyList<TranscriptDispatchTaskOption> GetTranscriptDispatchTaskOptions() =>
         _board.Tasks
             .Where(t => t.Status is not ("done" or "archived"))
-            .OrderBy(t => KanbanStatusSortOrder(t.Status))
+            .OrderBy(t => GetStatusSortRank(t.Status))
             .ThenBy(t => t.Priority)
             .ThenByDescending(t => t.UpdatedUtc)
             .Select(t => new TranscriptDispatchTaskOption

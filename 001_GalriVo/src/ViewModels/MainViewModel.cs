@@ -25,12 +25,6 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private bool _agentUsageIsLoading;
 
-    [ObservableProperty]
-    private int _agentUsagePeriodIndex;
-
-    [ObservableProperty]
-    private object? _selectedBoardItem;
-
     private string? _boardStorageHint;
     /// <summary>
     /// Observes the board storage; its events are funneled through the debounce timer so a burst of
@@ -67,7 +61,6 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private TaskCardViewModel? _selectedTask;
 
-    private string? _activeChatTaskId;
     private string? _lastChatContextTaskId;
     /// <summary>
     /// Fingerprint of the inputs used for the last compile; an unchanged fingerprint means the
@@ -75,9 +68,6 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private string? _compiledInputFingerprint;
     private DispatcherTimer? _promptDraftSaveTimer;
-
-    [ObservableProperty]
-    private bool _isBoardTaskFormEditMode;
 
     [ObservableProperty]
     private ProjectCardViewModel? _selectedProjectCard;
@@ -109,9 +99,6 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private bool _showResultOverlay;
 
-    [ObservableProperty]
-    private InstructionCardViewModel? _selectedInstruction;
-
     /// <summary>
     /// The board page is the initial page, so it starts true while the other page flags start
     /// false.
@@ -135,19 +122,7 @@ public partial class MainViewModel : ObservableObject
     private bool _isArchivePage;
 
     [ObservableProperty]
-    private bool _apiEnabled;
-
-    [ObservableProperty]
     private bool _isRemotePanelExpanded;
-
-    [ObservableProperty]
-    private int _logEntryCount;
-
-    [ObservableProperty]
-    private TaskCardViewModel? _selectedArchivedTask;
-
-    [ObservableProperty]
-    private bool _isRagAnalyticsPage;
 
     [ObservableProperty]
     private bool _isChatPage;
@@ -182,19 +157,7 @@ public partial class MainViewModel : ObservableObject
     private bool _ragHasEvents = true;
 
     [ObservableProperty]
-    private int _ragChartRevision;
-
-    [ObservableProperty]
-    private double _ragOverallUsedBarWidth;
-
-    [ObservableProperty]
-    private double _ragOverallSavedBarWidth;
-
-    [ObservableProperty]
     private bool _isPromptCompilerRunning;
-
-    [ObservableProperty]
-    private CompileSecurityLevelOption? _selectedCompileSecurityLevel;
 
     /// <summary>
     /// One token source per long-running tool so each can be cancelled independently of the others.
@@ -208,27 +171,9 @@ public partial class MainViewModel : ObservableObject
     private TextReaderWindow? _textReaderWindow;
 
     [ObservableProperty]
-    private YouTubeTranscriptArchiveItemViewModel? _selectedYouTubeTranscriptArchiveItem;
-
-    [ObservableProperty]
-    private string? _selectedTextToSpeechVoice;
-
-    [ObservableProperty]
-    private int _textToSpeechRate;
-
-    [ObservableProperty]
     private bool _isTextToSpeechRunning;
 
-    [ObservableProperty]
-    private string _textToSpeechLastOutputPath = string.Empty;
-
     private CancellationTokenSource? _textToSpeechCts;
-
-    [ObservableProperty]
-    private bool _isDelegationsPage;
-
-    [ObservableProperty]
-    private bool _isTranscriptPage;
 
     [ObservableProperty]
     private bool _isHostingerDeployRunning;
