@@ -33,6 +33,8 @@ public static class ViewCaptureService
             // Lets the bindings, layout and first render of the selected page finish.
             await window.Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
             window.UpdateLayout();
+            // The mosaic redraw is otherwise only scheduled and could miss the picture.
+            MosaicBackgroundService.Current?.Refresh();
 
             var content = (FrameworkElement)window.Content;
             var dpi = VisualTreeHelper.GetDpi(window);
