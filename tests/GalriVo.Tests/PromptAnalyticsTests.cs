@@ -50,10 +50,6 @@ public class PromptAnalyticsTests : TestRoot
             {Iso(ragStart.AddHours(4))},gpt,keine Zahl
             """);
 
-        // Windows always has them; elsewhere GetFolderPath gives "" for a missing one.
-        Directory.CreateDirectory(Path.Combine(Home, "Desktop"));
-        Directory.CreateDirectory(Path.Combine(Home, "Documents"));
-
         var rag = RagAnalyticsService.BuildSummary();
         var first = CursorUsageCsvImporter.TryImportFromDownloads(null, rag.FirstRagEventUtc);
 

@@ -20,6 +20,10 @@ public class TestRoot : IDisposable
         Environment.SetEnvironmentVariable("USERPROFILE", Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+        // On Linux GetFolderPath answers "" for a folder that does not exist, and a path built on
+        // "" would land in the test's working folder.
+        foreach (var folder in new[] { "data", "config", "Documents", "Desktop" })
+            Directory.CreateDirectory(Path.Combine(Home, folder));
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
             try { Directory.Delete(Home, true); } catch (IOException) { }
