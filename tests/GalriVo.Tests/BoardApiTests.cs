@@ -12,15 +12,6 @@ public class BoardApiTests : TestRoot
     private readonly int _port = FreePort();
     private readonly HttpClient _client = new();
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     private BoardApiSettings Settings() => new() { Port = _port, ApiToken = "geheim", ListenAllInterfaces = false };
 
     private string Url(string path) => $"http://localhost:{_port}{path}";

@@ -28,15 +28,6 @@ public class MasterSearchTestTests : TestRoot
 
     public MasterSearchTestTests() => UseSearchService("http://127.0.0.1:" + FreePort() + "/api/search");
 
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
-
     private void UseSearchService(string url)
     {
         Directory.CreateDirectory(Path.Combine(BoardRoot, "tools"));

@@ -38,6 +38,16 @@ public class TestRoot : IDisposable
         Environment.SetEnvironmentVariable("LORBERO_BOARD_ROOT", BoardRoot);
     }
 
+    /// <summary>A loopback port that is free right now, for the servers the tests start.</summary>
+    protected static int FreePort()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
     public virtual void Dispose()
     {
         Environment.SetEnvironmentVariable("LORBERO_BOARD_ROOT", null);

@@ -268,16 +268,8 @@ public static class HostingerWebsiteDeployService
     /// <summary>PATH first (ssh.exe on Windows), then Windows' own OpenSSH folder.</summary>
     private static string? FindExecutable(string name)
     {
-        var dirs = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries);
-        foreach (var dir in dirs)
-        {
-            foreach (var candidate in new[] { name + ".exe", name })
-            {
-                var path = Path.Combine(dir.Trim(), candidate);
-                if (File.Exists(path))
-                    return path;
-            }
-        }
+        if (ExecutableSearch.FindOnPath(name + ".exe", name) is { } onPath)
+            return onPath;
 
         var system = Environment.GetFolderPath(Environment.SpecialFolder.System);
         var openSsh = Path.Combine(system, "OpenSSH", name + ".exe");

@@ -45,7 +45,8 @@ public sealed class UmzugsPaketService(string boardRoot, string mailRoot, string
     public static UmzugsPaketService ForCurrentUser() => new(
         BoardStore.BoardRoot,
         MailAccountStore.DefaultRoot,
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "AgentBoard"),
+        // The tools' own output (TextToSpeech …) lies under Documents\AgentBoard.
+        Path.GetDirectoryName(TextToSpeechService.OutputDirectory)!,
         new TresorZugangStore());
 
     public static void ValidatePassphrase(string passphrase)
