@@ -114,6 +114,11 @@ public partial class MainViewModel : ObservableObject
             RefreshProjectMetadataAsync();
         }
 
+        if (value.Section == BoardNavSection.Logs)
+        {
+            BuildLogs();
+        }
+
         if (value.Section == BoardNavSection.Chat)
         {
             EnterChatPage();

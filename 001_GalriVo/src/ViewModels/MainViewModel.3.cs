@@ -9,10 +9,10 @@ namespace GalriVo.ViewModels;
 
 public partial class MainViewModel : ObservableObject
 {
-    [ObservableProperty] private string _agentUsageClaudeStatus = "";
-    [ObservableProperty] private string _agentUsageCodexStatus = "";
-    [ObservableProperty] private string _agentUsageClaudeCalibration = "";
-    [ObservableProperty] private string _agentUsageCodexCalibration = "";
+    [ObservableProperty] private string _agentUsageClaudeStatus = AgentUsageMetric.UnknownStatus;
+    [ObservableProperty] private string _agentUsageCodexStatus = AgentUsageMetric.UnknownStatus;
+    [ObservableProperty] private string _agentUsageClaudeCalibration = AgentUsageMetric.UnknownCalibrationLabel;
+    [ObservableProperty] private string _agentUsageCodexCalibration = AgentUsageMetric.UnknownCalibrationLabel;
     /// <summary>
     /// Snapshots of Claude limits backing the usage table; replaced as a whole rather than bound
     /// directly to the view.
