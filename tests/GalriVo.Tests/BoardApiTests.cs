@@ -166,4 +166,27 @@ public class BoardApiTests : TestRoot
         Assert.False(RemoteSetupService.Evaluate(_port + 1).ApiRunning);
         Assert.False(status.UrlAclOk || status.FirewallOk || status.ReadyForBiergarten);
     }
+
+    [Fact]
+    public void Bug_report_holds_page_task_counts_and_note_but_never_the_api_token()
+    {
+        BoardApiSettingsStore.Save(Settings());
+
+        var report = AppDiagnostics.BuildReport(new DiagnosticsContext
+        {
+            CurrentPage = "Aufgaben",
+            SelectedTaskSummary = "t-1 · Drucker einrichten (ready)",
+            InboxCount = 3,
+            DoneCount = 7,
+            UserNote = "  Der Knopf reagiert nicht.  "
+        });
+
+        Assert.Contains("Aktive Seite:     Aufgaben", report);
+        Assert.Contains("Ausgewählte Task: t-1 · Drucker einrichten (ready)", report);
+        Assert.Contains("Inbox:      3", report);
+        Assert.Contains("Fertig:     7", report);
+        Assert.Contains("NUTZER-ANMERKUNG\n----------------------------------------\nDer Knopf reagiert nicht.\n", report.ReplaceLineEndings("\n"));
+        Assert.Contains("API-Token:        gesetzt", report);
+        Assert.DoesNotContain("geheim", report);
+    }
 }

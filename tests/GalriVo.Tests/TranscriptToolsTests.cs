@@ -166,4 +166,37 @@ public class TranscriptToolsTests : TestRoot
             dir = dir.Parent!;
         return dir.FullName;
     }
+
+    [Fact]
+    public async Task Read_aloud_refuses_empty_text_prefers_a_german_voice_and_reads_the_script_table()
+    {
+        var empty = await TextToSpeechService.SynthesizeToWavAsync("   ", "", 0, CancellationToken.None);
+        Assert.Equal((false, "Kein Text eingegeben."), (empty.Ok, empty.ErrorMessage));
+
+        var voices = new[]
+        {
+            new TtsVoiceOption { VoiceName = "Zira", Culture = "en-US" },
+            new TtsVoiceOption { VoiceName = "Hedda", Culture = "de-DE" }
+        };
+        Assert.Equal("Hedda", TextToSpeechService.PickDefaultGermanVoice(voices)?.VoiceName);
+
+        var explorer = Path.GetFullPath(Path.Combine(AppDiagnostics.AppRootDirectory, "..", "LorbeRoExplorer_V1"));
+        var script = Path.Combine(explorer, "tools", "it", "sdk", "Video-Skript-30s.md");
+        Directory.CreateDirectory(Path.GetDirectoryName(script)!);
+        File.WriteAllText(script,
+            "| Zeit | Bild | Sprecher |\n|---|---|---|\n" +
+            "| 0–5 s | Logo | \"Erster gesprochener Satz des Videos.\" |\n" +
+            "| 5–8 s | Schnitt | Kurz. |\n" +
+            "| 8–15 s | Konsole | Zweiter gesprochener Satz des Videos. |\n");
+        try
+        {
+            Assert.Equal(script, TextToSpeechService.ResolveVideoScriptPath());
+            Assert.Equal("Erster gesprochener Satz des Videos.\n\nZweiter gesprochener Satz des Videos.",
+                TextToSpeechService.LoadVideoItScriptNarration());
+        }
+        finally
+        {
+            Directory.Delete(explorer, true);
+        }
+    }
 }
