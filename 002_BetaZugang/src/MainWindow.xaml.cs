@@ -101,32 +101,40 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Liest beide getrennten Eintraege nach dem Oeffnen und zeigt sie verdeckt an.
+    /// Liest beide getrennten Eintraege nach dem Oeffnen und zeigt sie verdeckt an. Nach dem
+    /// Speichern eines Blocks wird nur dieser neu geladen, damit der andere ungespeicherte
+    /// Eingaben behaelt.
     /// </summary>
-    private void LadeGespeicherteWerte()
+    private void LadeGespeicherteWerte(bool ordnerBlock = true, bool zugangscodeBlock = true)
     {
-        // Beta-Ordner: Benutzername und Passwort.
-        var (ordnerBenutzername, ordnerPasswort) = ZugangsTresor.Lesen(ZugangsTresor.ZielBetaOrdner);
-        // A missing entry comes back as null and is shown as an empty field.
-        OrdnerBenutzernameBox.Text = ordnerBenutzername ?? "";
-        SetzeOrdnerPasswortFelder(ordnerPasswort ?? "");
-        // After every load, including the reload after saving, both blocks return to the hidden
-        // state whatever they showed before.
-        _ordnerPasswortSichtbar = false;
-        OrdnerPasswortBox.Visibility = Visibility.Visible;
-        OrdnerPasswortTextBox.Visibility = Visibility.Hidden;
-        OrdnerPasswortAnzeigenButton.Content = "Anzeigen";
+        if (ordnerBlock)
+        {
+            // Beta-Ordner: Benutzername und Passwort.
+            var (ordnerBenutzername, ordnerPasswort) = ZugangsTresor.Lesen(ZugangsTresor.ZielBetaOrdner);
+            // A missing entry comes back as null and is shown as an empty field.
+            OrdnerBenutzernameBox.Text = ordnerBenutzername ?? "";
+            SetzeOrdnerPasswortFelder(ordnerPasswort ?? "");
+            // After every load, including the reload after saving, a loaded block returns to the
+            // hidden state whatever it showed before.
+            _ordnerPasswortSichtbar = false;
+            OrdnerPasswortBox.Visibility = Visibility.Visible;
+            OrdnerPasswortTextBox.Visibility = Visibility.Hidden;
+            OrdnerPasswortAnzeigenButton.Content = "Anzeigen";
+        }
 
-        // Gemeinsamer Beta-Zugangscode: der Benutzername wird nicht aus dem Tresor uebernommen,
-        // er ist der feste Wert BetaZugangscodeBenutzername.
-        var (_, zugangscode) = ZugangsTresor.Lesen(ZugangsTresor.ZielBetaZugangscode);
-        // The stored user name of this entry is ignored here, because it is always written as
-        // BetaZugangscodeBenutzername.
-        SetzeZugangscodeFelder(zugangscode ?? "");
-        _zugangscodeSichtbar = false;
-        ZugangscodeBox.Visibility = Visibility.Visible;
-        ZugangscodeTextBox.Visibility = Visibility.Hidden;
-        ZugangscodeAnzeigenButton.Content = "Anzeigen";
+        if (zugangscodeBlock)
+        {
+            // Gemeinsamer Beta-Zugangscode: der Benutzername wird nicht aus dem Tresor uebernommen,
+            // er ist der feste Wert BetaZugangscodeBenutzername.
+            var (_, zugangscode) = ZugangsTresor.Lesen(ZugangsTresor.ZielBetaZugangscode);
+            // The stored user name of this entry is ignored here, because it is always written as
+            // BetaZugangscodeBenutzername.
+            SetzeZugangscodeFelder(zugangscode ?? "");
+            _zugangscodeSichtbar = false;
+            ZugangscodeBox.Visibility = Visibility.Visible;
+            ZugangscodeTextBox.Visibility = Visibility.Hidden;
+            ZugangscodeAnzeigenButton.Content = "Anzeigen";
+        }
     }
 
     private void SetzeOrdnerPasswortFelder(string wert)
@@ -322,7 +330,7 @@ public partial class MainWindow : Window
             ZugangsTresor.Speichern(ZugangsTresor.ZielBetaOrdner, benutzername, passwort);
             StatusZeile.Text = "Ordner-Zugangsdaten gespeichert.";
             // Reloading shows what is now stored and hides the value again.
-            LadeGespeicherteWerte();
+            LadeGespeicherteWerte(zugangscodeBlock: false);
         }
         catch (Exception)
         {
@@ -363,7 +371,7 @@ public partial class MainWindow : Window
         {
             ZugangsTresor.Speichern(ZugangsTresor.ZielBetaZugangscode, BetaZugangscodeBenutzername, zugangscode);
             StatusZeile.Text = "Beta-Zugangscode gespeichert.";
-            LadeGespeicherteWerte();
+            LadeGespeicherteWerte(ordnerBlock: false);
         }
         catch (Exception)
         {
