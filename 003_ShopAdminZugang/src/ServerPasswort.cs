@@ -215,11 +215,19 @@ public static class ServerPasswort
         }
 
         string script = BaueSkript(passwort, ConfigPfad, SicherungsOrdner);
-        await proc.StandardInput.WriteAsync(script);
-        await proc.StandardInput.FlushAsync();
-        // Closing stdin signals end of script; php reads the whole program from stdin and only
-        // runs it after EOF.
-        proc.StandardInput.Close();
+        try
+        {
+            await proc.StandardInput.WriteAsync(script);
+            await proc.StandardInput.FlushAsync();
+            // Closing stdin signals end of script; php reads the whole program from stdin and only
+            // runs it after EOF.
+            proc.StandardInput.Close();
+        }
+        catch (IOException)
+        {
+            // ssh exited before it read the whole script (no connection or login); its exit code
+            // below says so.
+        }
 
         // Both streams are drained concurrently so a full stderr pipe cannot block ssh while
         // waiting for exit.
