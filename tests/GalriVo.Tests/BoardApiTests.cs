@@ -66,6 +66,12 @@ public class BoardApiTests : TestRoot
             Assert.Equal(BoardStatuses.Ready, after.Single(t => t.Id == "laufend").Status);
             Assert.Equal(2, changes);
 
+            // The same title on the same day gets an id of its own.
+            Assert.Equal(HttpStatusCode.Created, (await Send("/api/tasks", new { title = "Fix: Login  Bug!" })).StatusCode);
+            var both = BoardStore.LoadBoard().Tasks;
+            Assert.Equal(BoardStatuses.InProgress, both.Single(t => t.Id == id).Status);
+            Assert.Equal(BoardStatuses.Inbox, both.Single(t => t.Id == id + "-2").Status);
+
             var page = await _client.GetAsync(Url("/mobile/"));
             Assert.Equal("text/html", page.Content.Headers.ContentType?.MediaType);
             Assert.Contains("/api/board", await page.Content.ReadAsStringAsync());

@@ -37,6 +37,20 @@ public class BoardStoreTests : TestRoot
     }
 
     [Fact]
+    public void A_failed_archive_write_leaves_the_tasks_on_the_board()
+    {
+        var board = BoardStore.LoadBoard();
+        board.Tasks.Add(Task("alt-fertig", BoardStatuses.Done, DateTime.UtcNow.AddDays(-20)));
+        BoardStore.SaveBoard(board);
+        // A folder in the archive file's place makes its write fail.
+        Directory.CreateDirectory(BoardStore.ArchivePath);
+
+        Assert.ThrowsAny<Exception>(() => BoardStore.ArchiveOldDoneTasks(14));
+
+        Assert.Equal(["alt-fertig"], BoardStore.LoadBoard().Tasks.Select(t => t.Id));
+    }
+
+    [Fact]
     public void An_unreadable_board_blocks_the_archive_job_and_keeps_a_backup()
     {
         Directory.CreateDirectory(BoardRoot);

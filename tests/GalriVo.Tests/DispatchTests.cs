@@ -77,6 +77,10 @@ public class DispatchTests : TestRoot
     {
         Environment.SetEnvironmentVariable("STUB_AGENT_EXIT", "3");
         var board = Board("t2");
+        // Another worker started before t2 and still runs: t2's exit is not its exit.
+        DispatchWorkersService.Register(new DispatchWorkerEntry { TaskId = "anderer", Status = "running", DispatchedUtc = DateTime.UtcNow });
+        Directory.CreateDirectory(Path.GetDirectoryName(CursorLauncher.WorkerLogPath)!);
+        File.AppendAllText(CursorLauncher.WorkerLogPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Dispatch gestartet: anderer · Modell auto · {Root}{Environment.NewLine}");
 
         Assert.True(AgentDispatchService.DispatchTask(board, board.Tasks[0], out var message), message);
         WaitFor(() => AgentExited("3"));
@@ -84,6 +88,7 @@ public class DispatchTests : TestRoot
         Assert.Equal("running", WorkerStatus("t2"));
         Assert.Equal(1, DispatchWorkerReconciliation.Reconcile(BoardStore.LoadBoard()));
         Assert.Equal("failed", WorkerStatus("t2"));
+        Assert.Equal("running", WorkerStatus("anderer"));
         Assert.Equal("failed", AgentDispatchService.LoadDispatch()!.Status);
         Assert.Contains(BoardStore.LoadBoard().Tasks.Single().Log, l => l.Contains("Dispatch fehlgeschlagen"));
         Assert.Equal(0, DispatchWorkerReconciliation.Reconcile(BoardStore.LoadBoard()));
@@ -130,6 +135,21 @@ public class DispatchTests : TestRoot
             File.ReadAllText(Path.Combine(AgentDispatchService.DispatchFolder, "prompt-offen.md")));
         WaitFor(() => WorkerStatus("offen") == "completed");
         Assert.Equal(BoardStatuses.Done, BoardStore.LoadBoard().Tasks[0].Status);
+    }
+
+    [Fact]
+    public void A_worker_registry_or_queue_that_cannot_be_read_is_not_overwritten()
+    {
+        Directory.CreateDirectory(BoardRoot);
+        const string halbGeschrieben = "{ \"workers\": [ { \"taskId\": \"anderer\"";
+        File.WriteAllText(DispatchWorkersService.WorkersPath, halbGeschrieben);
+        File.WriteAllText(DispatchQueueService.QueuePath, halbGeschrieben);
+
+        Assert.Throws<BoardStore.StorageBlockedException>(() => DispatchWorkersService.Register(new DispatchWorkerEntry { TaskId = "neu" }));
+        Assert.Throws<BoardStore.StorageBlockedException>(() => DispatchQueueService.Enqueue("neu", null, out _));
+
+        Assert.Equal(halbGeschrieben, File.ReadAllText(DispatchWorkersService.WorkersPath));
+        Assert.Equal(halbGeschrieben, File.ReadAllText(DispatchQueueService.QueuePath));
     }
 
     [Fact]

@@ -118,6 +118,7 @@ public class MailTests : TestRoot, IAsyncLifetime
 
         Assert.Equal([newsletter, fremdePruefung, rechnung], recent.Select(m => m.MessageId));
         Assert.Equal([alt], archive.Select(m => m.MessageId));
+        Assert.Equal("Bestätigt.", archive.Single().Preview);
         var items = MailInboxLogic.MergeRecentAndArchive(recent, archive, filter);
         MailInboxLogic.Partition(items, out var wichtig, out var unsicher, out var aussortiert);
         Assert.Equal([rechnung, alt], wichtig.Select(i => i.Mail.MessageId));
@@ -208,6 +209,8 @@ public class MailTests : TestRoot, IAsyncLifetime
         var mail = Newsletter();
         var filter = new MailAccountStore(folder).Load().Filter;
         Assert.Equal(MailVerdict.Aussortiert, MailClassifier.Classify(mail, filter).Verdict);
+        // "Transaktion" is no "Aktion": an authenticated payment notice stays important.
+        Assert.Equal(MailVerdict.Wichtig, MailClassifier.Classify(mail with { Subject = "Zahlung zu Ihrer Transaktion" }, filter).Verdict);
 
         filter.TrustedSenders.Add(new TrustedSenderEntry(mail.FromAddress, "Manuell freigegeben", true));
         new MailAccountStore(folder).SaveFilter(filter);
@@ -220,6 +223,20 @@ public class MailTests : TestRoot, IAsyncLifetime
         var blocked = MailClassifier.Classify(mail, new MailAccountStore(folder).Load().Filter);
         Assert.Equal(MailVerdict.Aussortiert, blocked.Verdict);
         Assert.Contains("Sperrliste (Manuell gesperrt)", Assert.Single(blocked.Reasons));
+    }
+
+    [Fact]
+    public void A_password_file_locked_at_the_next_save_is_not_replaced()
+    {
+        var store = new MailAccountStore(Path.Combine(Root, "mail"));
+        Directory.CreateDirectory(Path.GetDirectoryName(store.PasswordsPath)!);
+        File.WriteAllText(store.PasswordsPath, "{ \"passwords\": { \"konto-a\": \"QUJD\", \"konto-b\": \"REVG\" } }");
+        store.SetPassword("konto-b", null);
+
+        using (new FileStream(store.PasswordsPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.Throws<MailStoreFileCorruptException>(() => store.SetPassword("konto-c", null));
+
+        Assert.Contains("konto-a", File.ReadAllText(store.PasswordsPath));
     }
 
     [Fact]

@@ -261,6 +261,18 @@ public class PromptAnalyticsTests : TestRoot
         Assert.Equal(scan.Rows, cached.Rows);
         var report = AgentUsageReport.Build(cached, [], 0, AgentUsagePeriodMode.CalendarMonths);
         Assert.Equal(["Claude Code", "Codex"], report.TableRows.Where(r => r.IstSummenzeile).Select(r => r.Anbieter).Order());
+
+        // 10 % of the five-hour limit for the one Claude answer of 1,300 raw tokens: 100 % ≈ 13,000 raw.
+        var reset = t.AddHours(3);
+        ClaudeLimitSnapshot[] stände = [new(t.AddMinutes(-1), 10, 30, reset, reset.AddDays(3), "Pro", "manuell"), new(t.AddMinutes(1), 20, 31, reset, reset.AddDays(3), "Pro", "manuell")];
+        var calibration = AgentUsageReport.Build(cached, stände, 0, AgentUsagePeriodMode.CalendarMonths).Calibrations[0];
+        Assert.StartsWith("100 % ≈ 13,0 Tsd. roh", calibration.Hochrechnung100Prozent);
+
+        // Without any stored weekly reset the current week ends at the coming Monday.
+        var ohneReset = cached with { CodexLimitSnapshots = [], Rows = [.. cached.Rows.Select(r => r with { ZeitUtc = DateTime.UtcNow })] };
+        var week = AgentUsageReport.Build(ohneReset, [], 0, AgentUsagePeriodMode.CurrentWeek).TableRows.Where(r => r.IstSummenzeile).ToList();
+        Assert.Equal(["Claude Code", "Codex"], week.Select(r => r.Anbieter).Order());
+        Assert.All(week, r => Assert.Equal("Wochengrenze geschätzt", r.Hinweis));
     }
 
     [Fact]

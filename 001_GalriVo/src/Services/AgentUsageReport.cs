@@ -159,7 +159,7 @@ public static class AgentUsageReport
         // Scales the weighted tokens per 1 % up to 100 % and converts them to raw tokens with the
         // raw-to-weighted ratio over the whole span of the measured points. Example: median 5,000
         // weighted per 1 % and ratio 2.0 give 100 % ≈ 1,000,000 raw.
-        var inRoh = (long)(median * 100 / weightedForRaw);
+        var inRoh = (long)(median * 100 * weightedForRaw);
         var hint = $"100 % ≈ {FormatTokens(inRoh)} roh / {FormatWeighted(median * 100)} gewichtet";
         return new AgentUsageCalibrationLine(
             anbieter, limitArt, $"Kalibrierung {limitArt}: Median {FormatWeighted(median)} je 1 % ({deltas.Count} Paare, Spanne {FormatWeighted(min)}–{FormatWeighted(max)})",
@@ -231,9 +231,9 @@ public static class AgentUsageReport
         string? hint = null;
         if (latestReset is null)
         {
-            // Without any stored weekly reset, the start of the current local week is used as the
-            // boundary, and the first window is marked as estimated.
-            latestReset = GetMondayLocalStart(DateTime.UtcNow);
+            // Without any stored weekly reset, the end of the current local week (the coming Monday)
+            // is used as the boundary, and the first window is marked as estimated.
+            latestReset = GetMondayLocalStart(DateTime.UtcNow).AddDays(7);
             hint = "Wochengrenze geschätzt";
         }
 

@@ -197,7 +197,7 @@ public sealed class BoardApiHost
             var now = DateTime.UtcNow;
             var task = new AgentTask
             {
-                Id = $"{now:yyyy-MM-dd}-{Slugify(title)}",
+                Id = BoardStore.FreeTaskId(board, $"{now:yyyy-MM-dd}-{Slugify(title)}"),
                 Project = string.IsNullOrWhiteSpace(r.Project) ? "General" : r.Project.Trim(),
                 Title = title,
                 Description = r.Description?.Trim() ?? "",

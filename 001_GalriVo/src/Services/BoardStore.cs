@@ -197,11 +197,24 @@ public static class BoardStore
             archive.Tasks.Add(task);
         }
 
-        // Tasks are removed by reference, since toMove holds the same instances.
+        // Tasks are removed by reference, since toMove holds the same instances. The archive is
+        // written first, so a failed archive write leaves the tasks on the saved board.
         active.Tasks.RemoveAll(t => toMove.Contains(t));
-        SaveBoard(active);
         SaveArchive(archive);
+        SaveBoard(active);
         return toMove.Count;
+    }
+
+    /// <summary>
+    /// The base id when no task on the board holds it, else the first free of base-2, base-3 and
+    /// so on, so two tasks with the same title on one day keep ids of their own.
+    /// </summary>
+    public static string FreeTaskId(BoardDocument board, string baseId)
+    {
+        var id = baseId;
+        for (var n = 2; board.Tasks.Any(t => t.Id == id); n++)
+            id = $"{baseId}-{n}";
+        return id;
     }
 
     public static string BuildCursorPrompt(AgentTask task) =>

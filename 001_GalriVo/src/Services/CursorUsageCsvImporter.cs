@@ -174,9 +174,10 @@ public static class CursorUsageCsvImporter
             var signature = BuildSignature(csvPaths);
             var existing = ExternalTokenUsageStore.Load();
             // The cache is only trusted when it holds a positive total; a stored zero always
-            // forces a re-parse. The signature covers only the file set, so a changed
-            // filterSinceUtc alone does not trigger a reload unless forceReload is set.
-            if (!forceReload && existing.ImportSignature == signature && existing.CursorTokensTotal > 0)
+            // forces a re-parse. The signature covers only the file set, so the stored cutoff must
+            // match too: a changed filterSinceUtc alone triggers a reload.
+            if (!forceReload && existing.ImportSignature == signature && existing.CursorTokensTotal > 0
+                && existing.FilterSinceUtc == filterSinceUtcValue?.ToString("O"))
             {
                 return new ImportResult
                 {
@@ -221,7 +222,7 @@ public static class CursorUsageCsvImporter
                 {
                     CursorTokensTotal = filterSinceUtcValue == null ? allTokens : filteredTokens,
                     CursorTokensAllTime = allTokens,
-                    EventCount = filteredCount > 0 ? filteredCount : events.Count,
+                    EventCount = filteredCount,
                     EventCountAllTime = events.Count,
                     FilterSinceUtc = filterSinceUtcValue?.ToString("O"),
                     FirstEventUtc = first,

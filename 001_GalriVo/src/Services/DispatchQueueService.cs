@@ -22,15 +22,21 @@ public static class DispatchQueueService
 
     /// <summary>
     /// Returns an empty queue when the file is missing, holds JSON null, or fails to read or parse;
-    /// a corrupt file is not reported and is replaced on the next save.
+    /// a file that fails is not reported. Only a caller that adds to the queue and saves it
+    /// (forSave) is refused instead, so the save cannot write the queued entries away.
     /// </summary>
-    public static DispatchQueueDocument Load()
+    public static DispatchQueueDocument Load(bool forSave = false)
     {
         try
         {
             if (!File.Exists(QueuePath))
                 return new DispatchQueueDocument();
             return JsonSerializer.Deserialize<DispatchQueueDocument>(File.ReadAllText(QueuePath), JsonOptions) ?? new DispatchQueueDocument();
+        }
+        catch (Exception) when (forSave)
+        {
+            throw new BoardStore.StorageBlockedException(
+                $"Speichern blockiert: „{QueuePath}“ konnte nicht gelesen werden und darf nicht überschrieben werden.");
         }
         catch
         {
@@ -56,7 +62,7 @@ public static class DispatchQueueService
             return false;
         }
 
-        var doc = Load();
+        var doc = Load(forSave: true);
         if (doc.Items.Any(i => string.Equals(i.TaskId, taskId, StringComparison.OrdinalIgnoreCase)))
         {
             message = $"Task '{taskId}' steht bereits in der Warteschlange.";

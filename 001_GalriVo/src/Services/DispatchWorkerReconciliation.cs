@@ -117,8 +117,8 @@ public static partial class DispatchWorkerReconciliation
 
     /// <summary>
     /// Searches backwards for the latest start line of this task, then forwards for the first
-    /// "Agent beendet mit Code" line after it. Exit lines from other tasks that come after the
-    /// start can match too, because only the start line is tied to the task ID.
+    /// "Agent beendet mit Code" line after it that ends in the same task ID, as CursorLauncher
+    /// writes it, so the exit of another task running at the same time is not taken for this one.
     /// </summary>
     private static bool TryReadWorkerExit(
         string[] lines,
@@ -157,7 +157,7 @@ public static partial class DispatchWorkerReconciliation
                 continue;
 
             var exitMatch = AgentExitRegex().Match(line);
-            if (!exitMatch.Success)
+            if (!exitMatch.Success || !line.EndsWith("· " + worker.TaskId, StringComparison.OrdinalIgnoreCase))
                 continue;
 
             // The pattern allows only digits, so negative codes never match. A very long digit run
@@ -207,8 +207,8 @@ public static partial class DispatchWorkerReconciliation
     }
 
     /// <summary>
-    /// Only a leading plain stamp is anchored. For a bracket stamp, the match length is cut from
-    /// the start even when the stamp sits later in the line.
+    /// Only a leading plain stamp is anchored. A bracket stamp is cut out where it stands, even
+    /// when it sits later in the line.
     /// </summary>
     private static string StripLogPrefix(string line)
     {
@@ -218,7 +218,7 @@ public static partial class DispatchWorkerReconciliation
 
         var bracket = BracketTimeRegex().Match(line);
         if (bracket.Success)
-            return line[bracket.Length..].Trim();
+            return line.Remove(bracket.Index, bracket.Length).Trim();
 
         return line;
     }

@@ -19,13 +19,22 @@ public static class DispatchWorkersService
 
     public static string WorkersPath => Path.Combine(BoardStore.BoardRoot, "dispatch-workers.json");
 
-    public static DispatchWorkersDocument Load()
+    /// <summary>
+    /// A file that cannot be read or parsed reads as empty, unless the caller adds to it and saves
+    /// (forSave): then it is refused, so the save cannot write the other records away.
+    /// </summary>
+    public static DispatchWorkersDocument Load(bool forSave = false)
     {
         try
         {
             if (!File.Exists(WorkersPath))
                 return new DispatchWorkersDocument();
             return JsonSerializer.Deserialize<DispatchWorkersDocument>(File.ReadAllText(WorkersPath), JsonOptions) ?? new DispatchWorkersDocument();
+        }
+        catch (Exception) when (forSave)
+        {
+            throw new BoardStore.StorageBlockedException(
+                $"Speichern blockiert: „{WorkersPath}“ konnte nicht gelesen werden und darf nicht überschrieben werden.");
         }
         catch
         {
@@ -59,7 +68,7 @@ public static class DispatchWorkersService
     /// </summary>
     public static void Register(DispatchWorkerEntry entry)
     {
-        var doc = Load();
+        var doc = Load(forSave: true);
         doc.Workers.RemoveAll(w => string.Equals(w.TaskId, entry.TaskId, StringComparison.OrdinalIgnoreCase));
         doc.Workers.Add(entry);
         Save(doc);

@@ -53,7 +53,8 @@ public static class ExternalTokenUsageStore
             FirstEventUtc = previous.FirstEventUtc,
             LastEventUtc = previous.LastEventUtc,
             SourceFiles = previous.SourceFiles,
-            ImportSignature = previous.ImportSignature
+            ImportSignature = previous.ImportSignature,
+            LastImportFolder = previous.LastImportFolder
         };
         File.WriteAllText(FilePath, JsonSerializer.Serialize(doc, JsonOptions));
     }

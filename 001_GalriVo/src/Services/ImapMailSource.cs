@@ -281,9 +281,6 @@ public sealed class ImapMailSource : IMailSource, IMailTrashSource
                     batchHeaders.Add(BuildInboxHeader(account, inbox.FullName, inbox.UidValidity, summary, new Dictionary<uint, IReadOnlyList<string>>()));
                 }
 
-                // allHeaders already holds the entries of batchHeaders, so later preview edits to
-                // batchHeaders never reach the returned list.
-                allHeaders.AddRange(batchHeaders);
                 // The examined count is cumulative across batches. It only counts summaries the
                 // server actually returned.
                 progress?.Report(new MailArchiveFetchProgress(examined, batchHeaders));
@@ -316,6 +313,9 @@ public sealed class ImapMailSource : IMailSource, IMailTrashSource
                         batchHeaders[index] = header with { Preview = preview };
                     }
                 }
+
+                // Added once the batch's previews are in, so the returned list carries them.
+                allHeaders.AddRange(batchHeaders);
             }
 
             return allHeaders;
@@ -766,6 +766,10 @@ public sealed class ImapMailSource : IMailSource, IMailTrashSource
         catch (FolderNotFoundException)
         {
             // Special folder attribute fehlt — Fallback auf Suche.
+        }
+        catch (NotSupportedException)
+        {
+            // Server ohne SPECIAL-USE — Fallback auf Suche.
         }
 
         var folders = await client.GetFoldersAsync(client.PersonalNamespaces[0], cancellationToken: cancellationToken).ConfigureAwait(false);

@@ -134,10 +134,11 @@ public sealed class MailAccountStore
     public void SetPassword(string accountId, string? password)
     {
         EnsureWritable(StoreFileKind.Passwords, PasswordsPath, "Gespeicherte Kennwörter");
-        // ReadPasswordDocument returns null only when the file exists but cannot be parsed;
-        // EnsureWritable above has already thrown in that case, so the fallback applies to a
-        // missing file.
-        var doc = ReadPasswordDocument() ?? new PasswordDocument();
+        // ReadPasswordDocument returns null only when the file exists but cannot be read or
+        // parsed. EnsureWritable checks the file only before the first save, so a file that has
+        // become unreadable since is refused here rather than replaced by an empty document.
+        var doc = ReadPasswordDocument()
+            ?? throw new MailStoreFileCorruptException(CorruptSaveMessage("Gespeicherte Kennwörter", PasswordsPath));
         // An empty or null password removes the entry instead of storing an empty secret.
         if (string.IsNullOrEmpty(password))
         {

@@ -413,7 +413,8 @@ namespace GalriVo.Services
             if (string.IsNullOrWhiteSpace(subject))
                 return false;
 
-            var subjectLower = subject.ToLowerInvariant();
+            // "Transaktion" holds the stem "aktion" but names a payment, not a promotion.
+            var subjectLower = subject.ToLowerInvariant().Replace("transaktion", "", StringComparison.Ordinal);
             // Checked on the original subject; digits and % are unaffected by case. "50%" and "50
             // %" both match.
             if (WerbungPercentSubjectRegex.IsMatch(subject))

@@ -157,8 +157,8 @@ public static class YouTubeTranscriptService
         Action<string> onLine,
         CancellationToken token)
     {
-        // Shared by both output handlers, which can fire on different threads; the lines of stdout
-        // and stderr may interleave in any order.
+        // Shared by both output handlers, which can fire on different threads, so each append
+        // takes its lock; the lines of stdout and stderr may interleave in any order.
         var sb = new System.Text.StringBuilder();
 
         try
@@ -185,7 +185,11 @@ public static class YouTubeTranscriptService
             {
                 if (e.Data != null)
                 {
-                    sb.AppendLine(e.Data);
+                    lock (sb)
+                    {
+                        sb.AppendLine(e.Data);
+                    }
+
                     onLine(e.Data);
                 }
             };
@@ -194,7 +198,11 @@ public static class YouTubeTranscriptService
             {
                 if (e.Data != null)
                 {
-                    sb.AppendLine(e.Data);
+                    lock (sb)
+                    {
+                        sb.AppendLine(e.Data);
+                    }
+
                     onLine(e.Data);
                 }
             };
@@ -227,7 +235,10 @@ public static class YouTubeTranscriptService
         }
         catch (OperationCanceledException)
         {
-            return (-1, sb.ToString().Trim(), true);
+            lock (sb)
+            {
+                return (-1, sb.ToString().Trim(), true);
+            }
         }
         catch (Exception ex)
         {

@@ -156,6 +156,8 @@ public sealed partial class AgentStreamViewModel : ObservableObject
         {
             // Trims from the front so the list keeps arrival order with the newest at the bottom.
             run.Entries.RemoveRange(0, run.Entries.Count - MaxEntriesJeLauf);
+            run.EntryCount = run.Entries.Count;
+            run.NotifyStateChanged();
         }
         if (sortieren)
         {

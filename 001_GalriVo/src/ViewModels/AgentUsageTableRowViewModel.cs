@@ -37,7 +37,7 @@ public sealed class AgentUsageTableRowViewModel
             CacheLesenDisplay = AgentUsageReport.FormatTokens(row.CacheLesen),
             AusgabeDisplay = AgentUsageReport.FormatTokens(row.Ausgabe),
             GewichtetDisplay = AgentUsageReport.FormatWeighted(row.Gewichtet),
-            AntwortenDisplay = row.Antworten.ToString(CultureInfo.GetCultureInfo("de-DE")),
+            AntwortenDisplay = row.Antworten.ToString("N0", CultureInfo.GetCultureInfo("de-DE")),
             IstSummenzeile = row.IstSummenzeile,
             Hinweis = row.Hinweis,
         };

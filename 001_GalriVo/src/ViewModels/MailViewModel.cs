@@ -739,11 +739,17 @@ public sealed partial class MailViewModel : ObservableObject, IDisposable
         var timing = MailFetchTimingSession.Begin(row.Account.Kind);
         var fetchSw = Stopwatch.StartNew();
         long fetchEpoch = 0;
+        List<ClassifiedMailItem>? lastGoodItems = null;
         try
         {
             // The epoch is taken on the UI thread, so the counter dictionaries are only touched
             // there. fetchEpoch stays 0 until the callback has run, and no accepted epoch is 0.
-            await InvokeOnViewModelThreadAsync(() => fetchEpoch = BeginInboxFetchEpoch(accountId));
+            // The list shown before this fetch is kept for the error path.
+            await InvokeOnViewModelThreadAsync(() =>
+            {
+                fetchEpoch = BeginInboxFetchEpoch(accountId);
+                lastGoodItems = _itemsByAccount.GetValueOrDefault(accountId);
+            });
             var password = _store.GetPassword(accountId);
 
             IReadOnlyList<MailHeaderInfo> recentMails = Array.Empty<MailHeaderInfo>();
@@ -887,7 +893,18 @@ public sealed partial class MailViewModel : ObservableObject, IDisposable
                 // It is marked as fetched even after an error, so the column shows the tab's empty
                 // text instead of "Noch nicht abgerufen."
                 _inboxEverFetched.Add(accountId);
-                RebuildColumns();
+                // Progress batches may have shown part of the new list; the list of the last good
+                // fetch comes back, as the status line says.
+                if (lastGoodItems is null)
+                {
+                    _itemsByAccount.Remove(accountId);
+                }
+                else
+                {
+                    _itemsByAccount[accountId] = lastGoodItems.Where(i => !WasMovedToTrash(i.Mail)).ToList();
+                }
+
+                ApplyItemsFromCache();
             });
             return;
         }

@@ -499,7 +499,7 @@ public partial class MainViewModel : ObservableObject
 
             task = new AgentTask
             {
-                Id = $"{now:yyyy-MM-dd}-{slug}",
+                Id = BoardStore.FreeTaskId(_board, $"{now:yyyy-MM-dd}-{slug}"),
                 Title = title,
                 Description = ResolveChatTaskDescriptionForSave(),
                 DoneWhen = doneWhen,

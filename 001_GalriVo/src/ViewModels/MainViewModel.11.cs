@@ -272,10 +272,11 @@ public partial class MainViewModel : ObservableObject
             return;
 
         SucheTestAutoFillRunning = true;
-        // Both run commands share CanRunSucheTestAutoFill, so both must be told the flag changed,
-        // or the other button stays enabled during the run.
+        // The run commands and reset share CanRunSucheTestAutoFill, so all must be told the flag
+        // changed, or another button stays enabled during the run.
         RunSucheTestFullPipelineCommand.NotifyCanExecuteChanged();
         RunSucheTestAutoFillCommand.NotifyCanExecuteChanged();
+        ResetSucheTestCommand.NotifyCanExecuteChanged();
         SucheTestStatus = "Pipeline laeuft: alle Suchen -> Auswertung -> Report (kann mehrere Minuten dauern) …";
 
         try
@@ -303,6 +304,7 @@ public partial class MainViewModel : ObservableObject
             SucheTestAutoFillRunning = false;
             RunSucheTestFullPipelineCommand.NotifyCanExecuteChanged();
             RunSucheTestAutoFillCommand.NotifyCanExecuteChanged();
+            ResetSucheTestCommand.NotifyCanExecuteChanged();
         }
     }
 
@@ -313,9 +315,11 @@ public partial class MainViewModel : ObservableObject
             return;
 
         SucheTestAutoFillRunning = true;
-        // Unlike the pipeline and reset, only this command is re-notified here and in finally; the
-        // other buttons sharing the flag may keep a stale enabled state.
+        // Every command sharing the flag is re-notified here and in finally, so none of their
+        // buttons keeps a stale enabled state.
+        RunSucheTestFullPipelineCommand.NotifyCanExecuteChanged();
         RunSucheTestAutoFillCommand.NotifyCanExecuteChanged();
+        ResetSucheTestCommand.NotifyCanExecuteChanged();
         SucheTestStatus = "Auto-Fill laeuft — Suchen ueber Agent-API …";
 
         try
@@ -341,7 +345,9 @@ public partial class MainViewModel : ObservableObject
         finally
         {
             SucheTestAutoFillRunning = false;
+            RunSucheTestFullPipelineCommand.NotifyCanExecuteChanged();
             RunSucheTestAutoFillCommand.NotifyCanExecuteChanged();
+            ResetSucheTestCommand.NotifyCanExecuteChanged();
         }
     }
 

@@ -31,12 +31,12 @@ public partial class MainViewModel : ObservableObject
                 return;
             }
 
-            // One timestamp serves the id and both UTC fields, so they agree. The id holds only
-            // the UTC date plus the slug, so two same-titled tasks on one day get the same id.
+            // One timestamp serves the id and both UTC fields, so they agree. The id holds the UTC
+            // date plus the slug, with -2, -3 … added when a same-titled task of that day has it.
             var now = DateTime.UtcNow;
             var task = new AgentTask
             {
-                Id = $"{now:yyyy-MM-dd}-{Slugify(title)}",
+                Id = BoardStore.FreeTaskId(_board, $"{now:yyyy-MM-dd}-{Slugify(title)}"),
                 Project = SelectedProject,
                 Title = title,
                 Description = NewDescription.Trim(),
@@ -336,6 +336,7 @@ public partial class MainViewModel : ObservableObject
         switch (dispatch.Status)
         {
             case "dispatched":
+            case "running":
                 SelectedTaskDispatchLabel = "Aufgabe wird ausgeführt…";
                 ShowSelectedTaskDispatchStatus = true;
                 ShowSelectedTaskDispatchProgress = true;

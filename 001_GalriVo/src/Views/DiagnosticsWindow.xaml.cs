@@ -114,7 +114,8 @@ public partial class DiagnosticsWindow : Window
 
     /// <summary>
     /// The flag guards against overlapping runs from the auto-run and the button. The finally block
-    /// re-enables the button and clears the status marker even when a test throws.
+    /// re-enables the button and clears the status marker even when a test throws, then adds the
+    /// saved-file notice to the rebuilt status line.
     /// </summary>
     private async Task RunTestsAsync()
     {
@@ -124,6 +125,7 @@ public partial class DiagnosticsWindow : Window
         _testsRunning = true;
         BtnRunTests.IsEnabled = false;
         UpdateStatusLine();
+        var savedNotice = "";
 
         try
         {
@@ -134,7 +136,7 @@ public partial class DiagnosticsWindow : Window
             RefreshReport();
 
             var autoSaved = AppDiagnostics.SaveReport(ReportBox.Text);
-            StatusLine.Text += $" · Gespeichert: {Path.GetFileName(autoSaved)}";
+            savedNotice = $" · Gespeichert: {Path.GetFileName(autoSaved)}";
         }
         catch (Exception ex)
         {
@@ -146,6 +148,7 @@ public partial class DiagnosticsWindow : Window
             _testsRunning = false;
             BtnRunTests.IsEnabled = true;
             UpdateStatusLine();
+            StatusLine.Text += savedNotice;
         }
     }
 
@@ -188,8 +191,7 @@ public partial class DiagnosticsWindow : Window
                 ReportBox.Text[..Math.Min(ReportBox.Text.Length, 2000)]);
             Process.Start(new ProcessStartInfo
             {
-                FileName = "mailto:",
-                Arguments = $"?subject={subject}&body={body}",
+                FileName = $"mailto:?subject={subject}&body={body}",
                 UseShellExecute = true
             });
             AppDiagnostics.Log("UI", $"Bugreport-Teilen (E-Mail) geöffnet: {savedPath}");

@@ -65,11 +65,12 @@ public partial class TextReaderWindow : Window
         // Estimates visible lines as viewport height over font size, at least 1; e.g. 480 / 16
         // gives 30 lines.
         var linesPerPage = Math.Max(1, ReaderTextBox.ViewportHeight / ReaderTextBox.FontSize);
-        // Keeps two lines of margin above and four below; with firstVisible 10 and 30 lines per
-        // page, line 37 scrolls so line 33 becomes the first visible line.
+        // Keeps two lines of margin above and four below. ScrollToLine only brings the given line
+        // into view, so the line four below the target is brought in; with firstVisible 10 and 30
+        // lines per page, line 37 scrolls until line 41 is the last visible line.
         if (lineIndex < firstVisible + 2)
             ReaderTextBox.ScrollToLine(Math.Max(0, lineIndex - 2));
         else if (lineIndex > firstVisible + linesPerPage - 4)
-            ReaderTextBox.ScrollToLine(Math.Max(0, lineIndex - (int)linesPerPage + 4));
+            ReaderTextBox.ScrollToLine(Math.Min(ReaderTextBox.LineCount - 1, lineIndex + 4));
     }
 }
