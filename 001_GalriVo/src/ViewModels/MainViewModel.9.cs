@@ -124,24 +124,16 @@ namespace GalriVo.ViewModels
         }
 
         /// <summary>
-        /// Ids are the UTC date plus the slug of the title. If base id B is taken, the loop tries
-        /// B-2, then B-3, and so on until one is free. The log line uses local time.
+        /// Ids are the UTC date plus the slug of the title. If base id B is taken,
+        /// BoardStore.FreeTaskId tries B-2, then B-3, and so on until one is free. The log line
+        /// uses local time.
         /// </summary>
         private AgentTask CreateTranscriptBoardTask(YouTubeTranscriptArchiveEntry entry, TranscriptDispatchOptions options)
         {
             var now = DateTime.UtcNow;
-            var baseId = $"{now:yyyy-MM-dd}-{Slugify(options.NewTitle)}";
-            var id = baseId;
-            var n = 2;
-            while (_board.Tasks.Any(t => t.Id == id))
-            {
-                id = $"{baseId}-{n}";
-                n++;
-            }
-
             var task = new AgentTask
             {
-                Id = id,
+                Id = BoardStore.FreeTaskId(_board, $"{now:yyyy-MM-dd}-{Slugify(options.NewTitle)}"),
                 Project = options.NewProject,
                 Title = options.NewTitle.Trim(),
                 Description = "",
