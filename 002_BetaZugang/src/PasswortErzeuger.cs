@@ -134,7 +134,7 @@ public static class PasswortErzeuger
         }
         if (fehler == 0)
         {
-            Console.WriteLine($"PasswortErzeuger-Selbsttest OK: {1000} Werte (Länge {laenge}), jede Klasse, keine verbotenen Zeichen.");
+            Console.WriteLine($"PasswortErzeuger-Selbsttest OK: 1000 Werte (Länge {laenge}), jede Klasse, keine verbotenen Zeichen.");
         }
         else
         {
