@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Text;
 
@@ -37,11 +38,11 @@ public static class ServerPasswort
     {
         // Passwort und Pfade werden als Base64 in den PHP-Code eingebettet (je eine ASCII-Zeile) —
         // Sonderzeichen (\, ', ") koennen dadurch den PHP-Quelltext nicht zerlegen.
-        string pwB64 = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(passwort));
+        string pwB64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(passwort));
         // Base64 output uses only A-Z, a-z, 0-9, + / and =, so it can sit inside a single-quoted
         // PHP string unchanged.
-        string pfadB64 = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(configPfad));
-        string sichOrdnerB64 = System.Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(sicherungsOrdner));
+        string pfadB64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(configPfad));
+        string sichOrdnerB64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(sicherungsOrdner));
 
         var sb = new StringBuilder();
         sb.AppendLine("<?php");
@@ -190,7 +191,7 @@ public static class ServerPasswort
         string args = $"-p {Port} -i \"{SchluesselPfad}\" -o BatchMode=yes " +
                       $"-o StrictHostKeyChecking=accept-new {Benutzer}@{Host} php";
 
-        var psi = new System.Diagnostics.ProcessStartInfo
+        var psi = new ProcessStartInfo
         {
             FileName = ssh,
             Arguments = args,
@@ -203,7 +204,7 @@ public static class ServerPasswort
             StandardOutputEncoding = Encoding.UTF8
         };
 
-        using var proc = new System.Diagnostics.Process();
+        using var proc = new Process();
         proc.StartInfo = psi;
         try
         {
