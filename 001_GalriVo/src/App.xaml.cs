@@ -5,7 +5,7 @@ using GalriVo.Views;
 
 namespace GalriVo;
 
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
     public App()
     {
@@ -79,14 +79,14 @@ public partial class App : System.Windows.Application
 
         if (e.Args.Contains("--smoke-stream", StringComparer.OrdinalIgnoreCase))
         {
-            var roh = Services.AgentStreamService.LoadRecent(2, 4000);
+            var roh = AgentStreamService.LoadRecent(2, 4000);
             var runs = roh.Select(x => string.IsNullOrWhiteSpace(x.RunId) ? x.TaskId : x.RunId).Distinct(StringComparer.OrdinalIgnoreCase).Count();
             // Entries of kind "roh" are lines the stream parser could not interpret; any of them
             // makes the check exit with code 1.
             var unbekannt = roh.Count(x => x.Kind == "roh");
             var kinds = string.Join(", ", roh.GroupBy(x => x.Kind).Select(g => $"{g.Key}={g.Count()}"));
             Console.WriteLine($"Agenten-Mitschnitt: {roh.Count} Schritte in {runs} Lauf/Laeufen · {kinds}");
-            Console.WriteLine("Ordner: " + Services.AgentStreamService.StreamFolder);
+            Console.WriteLine("Ordner: " + AgentStreamService.StreamFolder);
             if (unbekannt > 0)
             {
                 Console.Error.WriteLine($"FEHLER: {unbekannt} rohe Zeile(n) wurden nicht gedeutet.");

@@ -71,10 +71,8 @@ public static class DelegationRunTiming
             // three points would lie too close to the median.
             if (spans.Count >= 3)
             {
-                var low = spans.Count == 3 ? spans[0] : Quartile(spans, 0.25);
-                var high = spans.Count == 3 ? spans[^1] : Quartile(spans, 0.75);
-                run.TypicalDurationLow = low;
-                run.TypicalDurationHigh = high;
+                run.TypicalDurationLow = spans.Count == 3 ? spans[0] : Quartile(spans, 0.25);
+                run.TypicalDurationHigh = spans.Count == 3 ? spans[^1] : Quartile(spans, 0.75);
             }
         }
     }

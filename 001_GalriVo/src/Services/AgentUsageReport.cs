@@ -378,7 +378,7 @@ public static class AgentUsageReport
                 var weekRows = week.ToList();
                 var fiveHours = ReconstructFiveHourWindows(weekRows.Select(r => r.ZeitUtc));
                 var sums = fiveHours
-                    .Select(w => weekRows.Where(r => r.ZeitUtc >= w.Item1 && r.ZeitUtc < w.Item2).Sum(r => r.TotalRaw))
+                    .Select(w => weekRows.Where(r => r.ZeitUtc >= w.Start && r.ZeitUtc < w.End).Sum(r => r.TotalRaw))
                     .Where(t => t > 0)
                     .ToList();
                 if (sums.Count == 0) continue;

@@ -33,14 +33,13 @@ public static class BackgroundTextureFactory
         // created it.
         wb.Freeze();
 
-        var brush = new ImageBrush(wb)
+        return new ImageBrush(wb)
         {
             TileMode = TileMode.Tile,
             Viewport = new Rect(0, 0, TileSize, TileSize),
             ViewportUnits = BrushMappingMode.Absolute,
             Stretch = Stretch.None
         };
-        return brush;
     }
 
     public static void RegisterApplicationResources(ResourceDictionary resources)

@@ -253,8 +253,8 @@ public static class HostingerWebsiteDeployService
 
     private static IEnumerable<(string Relative, string FullPath)> LocalFiles(string root) =>
         Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
-            .Select(path => (Path.GetRelativePath(root, path).Replace('\\', '/'), path))
-            .OrderBy(file => file.Item1, StringComparer.Ordinal);
+            .Select(path => (Relative: Path.GetRelativePath(root, path).Replace('\\', '/'), FullPath: path))
+            .OrderBy(file => file.Relative, StringComparer.Ordinal);
 
     private static string Md5(string path)
     {

@@ -878,8 +878,7 @@ namespace GalriVo.Services
             var head = semicolon >= 0 ? line[..semicolon] : line;
             // Drops a trailing numeric version after the authserv-id, so "mx.example.org 1;
             // spf=pass" yields "mx.example.org".
-            head = Regex.Replace(head.Trim(), @"\s+\d+$", "").Trim();
-            return head;
+            return Regex.Replace(head.Trim(), @"\s+\d+$", "").Trim();
         }
 
         private static IEnumerable<string> SplitAuthenticationSegments(string line)

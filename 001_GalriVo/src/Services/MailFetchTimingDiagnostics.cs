@@ -56,7 +56,7 @@ public sealed class MailFetchTimingSession
     /// <summary>
     /// The test override wins when set; passing null returns to the default root.
     /// </summary>
-    public static string LogPath => System.IO.Path.Combine(_testLogRoot ?? MailAccountStore.DefaultRoot, "abruf-zeiten.log");
+    public static string LogPath => Path.Combine(_testLogRoot ?? MailAccountStore.DefaultRoot, "abruf-zeiten.log");
 
     public void CommitSuccess(int messageCount)
     {
@@ -114,15 +114,15 @@ public sealed class MailFetchTimingSession
             lock (FileLock)
             {
                 var path = LogPath;
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
-                var lines = System.IO.File.Exists(path)
-                    ? System.IO.File.ReadAllLines(path, System.Text.Encoding.UTF8).ToList()
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                var lines = File.Exists(path)
+                    ? File.ReadAllLines(path, System.Text.Encoding.UTF8).ToList()
                     : new List<string>();
                 lines.Add(line);
                 // Keeps only the newest 200 lines; with 201 lines the first one is skipped.
                 if (lines.Count > 200)
                     lines = lines.Skip(lines.Count - 200).ToList();
-                System.IO.File.WriteAllLines(path, lines, System.Text.Encoding.UTF8);
+                File.WriteAllLines(path, lines, System.Text.Encoding.UTF8);
             }
         }
         catch
@@ -137,7 +137,7 @@ public static class MailFetchTimingDiagnostics
     public const int MaxReportLines = 200;
 
     public static string ProductionLogPath =>
-        System.IO.Path.Combine(MailAccountStore.DefaultRoot, "abruf-zeiten.log");
+        Path.Combine(MailAccountStore.DefaultRoot, "abruf-zeiten.log");
 
     /// <summary>
     /// Anchored pattern that only accepts the exact shape BuildLine writes; the error text after
@@ -177,7 +177,7 @@ public static class MailFetchTimingDiagnostics
         logPath ??= ProductionLogPath;
         try
         {
-            if (!System.IO.File.Exists(logPath))
+            if (!File.Exists(logPath))
             {
                 sb.AppendLine("keine Abrufzeiten vorhanden");
                 return;
@@ -186,12 +186,12 @@ public static class MailFetchTimingDiagnostics
             List<string> allLines;
             // Opened with ReadWrite sharing so reading does not fail while the log is being
             // written.
-            using (var stream = new System.IO.FileStream(
+            using (var stream = new FileStream(
                        logPath,
-                       System.IO.FileMode.Open,
-                       System.IO.FileAccess.Read,
-                       System.IO.FileShare.ReadWrite))
-            using (var reader = new System.IO.StreamReader(stream, System.Text.Encoding.UTF8))
+                       FileMode.Open,
+                       FileAccess.Read,
+                       FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream, System.Text.Encoding.UTF8))
             {
                 allLines = new List<string>();
                 string? l;

@@ -231,9 +231,7 @@ public static class MailInboxLogic
         // Zero rows in the narrow case stands for one row per mailbox rather than a fixed count.
         if (widthPx < narrowThresholdPx)
             return (1, 0);
-        var columns = activeMailboxCount;
-        var rows = 1;
-        return (columns, rows);
+        return (activeMailboxCount, 1);
     }
 }
 

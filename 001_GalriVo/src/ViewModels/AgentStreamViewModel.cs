@@ -204,12 +204,11 @@ public sealed partial class AgentStreamViewModel : ObservableObject
         OnPropertyChanged(nameof(HatLaufendeAgenten));
         var laufend = Runs.Count(r => r.IsRunning);
         var fehler = Runs.Count(r => r.HasError);
-        var headline = Runs.Count == 0
+        Headline = Runs.Count == 0
             ? "Noch nichts mitgeschnitten."
             : laufend > 0
                 ? $"{laufend} Agent(en) arbeiten gerade · {Runs.Count} Läufe insgesamt"
                 : $"Keiner arbeitet gerade · {Runs.Count} Läufe im Verlauf";
-        Headline = headline;
         Hinweis = fehler > 0 ? $"{fehler} Lauf/Läufe mit Fehlern" : "";
     }
 

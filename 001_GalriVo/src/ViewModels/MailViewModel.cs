@@ -214,10 +214,9 @@ public sealed partial class MailViewModel : ObservableObject, IDisposable
         // Only active mailboxes get a column, so the grid is sized from their number. Below 900
         // width the narrow layout is used, but only if at least one column exists.
         var accountCount = Accounts.Count(a => a.Account.Active);
-        (int Columns, int Rows) layout = MailInboxLogic.ResolveMailboxColumnGrid(_columnLayoutWidth, accountCount);
-        var (c, r) = layout;
-        ColumnUniformGridColumns = c;
-        ColumnUniformGridRows = r;
+        var (columns, rows) = MailInboxLogic.ResolveMailboxColumnGrid(_columnLayoutWidth, accountCount);
+        ColumnUniformGridColumns = columns;
+        ColumnUniformGridRows = rows;
         IsNarrowColumnLayout = accountCount > 0 && _columnLayoutWidth < 900.0;
     }
 
@@ -939,7 +938,6 @@ public sealed partial class MailViewModel : ObservableObject, IDisposable
         // Contact sync runs after the mailbox is already shown, so a slow sent-folder scan does
         // not delay the inbox list. Success is counted before it, and a sync failure returns null
         // instead of throwing.
-        var mailsForTiming = mails;
         var sentSw = Stopwatch.StartNew();
         var recipientsToMerge = await TryFetchSentRecipientsForSyncAsync(row);
         timing.SentRecipientsMs = sentSw.ElapsedMilliseconds;
@@ -963,7 +961,7 @@ public sealed partial class MailViewModel : ObservableObject, IDisposable
                     ApplyItemsFromCache();
                 }
             }
-            timing.CommitSuccess(mailsForTiming.Count);
+            timing.CommitSuccess(mails.Count);
         });
     }
 

@@ -12,7 +12,6 @@ using Microsoft.Web.WebView2.Core;
 using GalriVo.Models;
 using GalriVo.Services;
 using GalriVo.Views;
-using Path = System.IO.Path;
 
 namespace GalriVo.ViewModels;
 

@@ -84,21 +84,21 @@ public partial class MainViewModel : ObservableObject
     {
         // Each run takes a new version number; after the await, only the run whose number is still
         // current may write to the UI, so an older, slower load cannot overwrite newer results.
-        var loadVersion = System.Threading.Interlocked.Increment(ref _ragAnalyticsLoadVersion);
+        var loadVersion = Interlocked.Increment(ref _ragAnalyticsLoadVersion);
         RagAnalyticsSubtitle = "Analysedaten werden im Hintergrund geladen…";
 
         try
         {
             // All file and CSV work runs off the UI thread; only ApplyRagAnalytics after the await
             // touches bound properties.
-            var (summary, cursor, rows) = await System.Threading.Tasks.Task.Run(() =>
+            var (summary, cursor, rows) = await Task.Run(() =>
             {
-                var summary = Services.RagAnalyticsService.BuildSummary();
+                var summary = RagAnalyticsService.BuildSummary();
                 // The import is given the first RAG event time so that it can limit counted usage
                 // to the RAG period; it must run before the transcript summary and rows are built.
                 TryAutoImportCursorUsageCsv(summary.FirstRagEventUtc);
                 var cursor = CursorTranscriptAnalytics.BuildSummary();
-                var rows = Services.RagAnalyticsService.BuildEventRows();
+                var rows = RagAnalyticsService.BuildEventRows();
                 return (summary, cursor, rows);
             });
 
@@ -341,7 +341,7 @@ public partial class MainViewModel : ObservableObject
 
         RagCsvImportHintDisplay =
             "CSV auf die Karte ziehen oder „CSV importieren…“ — Cursor legt den Export oft woanders ab als Downloads. " +
-            "Auto-Scan: " + Services.CursorUsageCsvImporter.GetSearchDirectoriesDisplay();
+            "Auto-Scan: " + CursorUsageCsvImporter.GetSearchDirectoriesDisplay();
     }
 
     private void ApplyGlobalPeriodLabels(RagAnalyticsSummary summary, ExternalTokenUsageDocument external)

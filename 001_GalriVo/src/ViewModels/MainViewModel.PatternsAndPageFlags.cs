@@ -37,29 +37,29 @@ public partial class MainViewModel : ObservableObject
     /// dash-separated two-digit groups, then an alphanumeric suffix, e.g. "T12-34-56-ab9". The
     /// leading "T" is case-sensitive.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex TaskIdInTextRegex = new(
+    private static readonly Regex TaskIdInTextRegex = new(
         @"T\d{2}-\d{2}-\d{2}-[A-Za-z0-9]+",
-        System.Text.RegularExpressions.RegexOptions.Compiled);
+        RegexOptions.Compiled);
 
     /// <summary>Seed-/Hauptaufgabe in "Detail" vs Prompt-Tags erkennen</summary>
-    private static readonly System.Text.RegularExpressions.Regex SeedMainTaskDetailRegex = new(
+    private static readonly Regex SeedMainTaskDetailRegex = new(
         @"^\s*(Hauptaufgabe|Main task)\s*:",
-        System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+        RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     /// <summary>
     /// The lazy capture with the surrounding \s* trims whitespace inside the tag. Without
     /// Singleline, a number spread over several lines does not match.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex DispatchPromptNummerRegex = new(
+    private static readonly Regex DispatchPromptNummerRegex = new(
         @"<aufgabe-nummer>\s*(.+?)\s*</aufgabe-nummer>",
-        System.Text.RegularExpressions.RegexOptions.Compiled);
+        RegexOptions.Compiled);
 
     /// <summary>
     /// Same rules as the number tag: the captured subject is trimmed and must sit on one line.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex DispatchPromptBetreffRegex = new(
+    private static readonly Regex DispatchPromptBetreffRegex = new(
         @"<aufgabe-betreff>\s*(.+?)\s*</aufgabe-betreff>",
-        System.Text.RegularExpressions.RegexOptions.Compiled);
+        RegexOptions.Compiled);
 
     /// <summary>
     /// Null means no archived task is selected.

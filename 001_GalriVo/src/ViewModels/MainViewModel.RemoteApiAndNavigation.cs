@@ -57,7 +57,7 @@ public partial class MainViewModel : ObservableObject
 
     private static string BuildRemoteSetupLine(RemoteSetupStatus s)
     {
-        var gaps = new System.Collections.Generic.List<string>();
+        var gaps = new List<string>();
         // UrlAcl and firewall both need the admin script, so either failing yields a single
         // "Admin-Setup" entry.
         if (!s.UrlAclOk || !s.FirewallOk)

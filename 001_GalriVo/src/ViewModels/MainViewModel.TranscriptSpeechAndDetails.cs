@@ -131,7 +131,7 @@ namespace GalriVo.ViewModels
         private AgentTask CreateTranscriptBoardTask(YouTubeTranscriptArchiveEntry entry, TranscriptDispatchOptions options)
         {
             var now = DateTime.UtcNow;
-            var task = new AgentTask
+            return new AgentTask
             {
                 Id = BoardStore.FreeTaskId(_board, $"{now:yyyy-MM-dd}-{Slugify(options.NewTitle)}"),
                 Project = options.NewProject,
@@ -147,7 +147,6 @@ namespace GalriVo.ViewModels
                     $"{DateTime.Now:yyyy-MM-dd HH:mm} Aus Transkript-Archiv angelegt: {entry.Title}"
                 }
             };
-            return task;
         }
 
         /// <summary>

@@ -13,7 +13,7 @@ public sealed partial class PromptCompilerHistoryItemViewModel : ObservableObjec
         MetaLine = entry.MetaLine;
         // RoundtripKind keeps a trailing Z as UTC so ToLocalTime converts correctly; an unparsable
         // value is shown as stored.
-        TimestampDisplay = System.DateTime.TryParse(entry.Utc, null, System.Globalization.DateTimeStyles.RoundtripKind, out var utc)
+        TimestampDisplay = DateTime.TryParse(entry.Utc, null, System.Globalization.DateTimeStyles.RoundtripKind, out var utc)
             ? utc.ToLocalTime().ToString("dd.MM.yyyy HH:mm")
             : entry.Utc;
         // Built once from the entry and never refreshed, so later changes to the entry do not

@@ -12,7 +12,7 @@ public partial class TextReaderViewModel : ObservableObject, IDisposable
     /// Captured at construction so playback events raised on other threads are posted back to the
     /// thread that built the view model; null when built without a synchronization context.
     /// </summary>
-    private readonly System.Threading.SynchronizationContext? _uiContext;
+    private readonly SynchronizationContext? _uiContext;
     private readonly TextReaderPlaybackService _playback = new();
 
     [ObservableProperty]
@@ -45,7 +45,7 @@ public partial class TextReaderViewModel : ObservableObject, IDisposable
 
     public TextReaderViewModel(string? initialText = null)
     {
-        _uiContext = System.Threading.SynchronizationContext.Current;
+        _uiContext = SynchronizationContext.Current;
         _playback.StateChanged += OnPlaybackStateChanged;
         _playback.CharacterPositionChanged += OnCharacterPositionChanged;
 
@@ -82,12 +82,12 @@ public partial class TextReaderViewModel : ObservableObject, IDisposable
 
         if (Voices.Count == 0)
         {
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 "Keine Windows-Sprachstimme gefunden.\n\n" +
                 "Einstellungen → Zeit & Sprache → Sprache → Stimme hinzufügen.",
                 "Vorlesen",
-                System.Windows.MessageBoxButton.OK,
-                System.Windows.MessageBoxImage.Warning);
+                MessageBoxButton.OK,
+                MessageBoxImage.Warning);
             return;
         }
 

@@ -141,7 +141,7 @@ public partial class DiagnosticsWindow : Window
         catch (Exception ex)
         {
             AppDiagnostics.LogException("UI", ex, "Diagnose");
-            System.Windows.MessageBox.Show(this, ex.Message, "Diagnose", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(this, ex.Message, "Diagnose", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
         finally
         {
@@ -162,7 +162,7 @@ public partial class DiagnosticsWindow : Window
     {
         if (!ClipboardHelper.TrySetText(ReportBox.Text))
         {
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 this,
                 "Zwischenablage ist gerade belegt. Bitte erneut versuchen oder „Speichern…“ nutzen.",
                 "Kopieren",
@@ -172,7 +172,7 @@ public partial class DiagnosticsWindow : Window
         }
 
         AppDiagnostics.Log("UI", "Diagnose in Zwischenablage kopiert");
-        System.Windows.MessageBox.Show(this, "Bugreport wurde in die Zwischenablage kopiert.", "Kopiert", MessageBoxButton.OK, MessageBoxImage.Information);
+        MessageBox.Show(this, "Bugreport wurde in die Zwischenablage kopiert.", "Kopiert", MessageBoxButton.OK, MessageBoxImage.Information);
     }
 
     /// <summary>
@@ -202,7 +202,7 @@ public partial class DiagnosticsWindow : Window
             // If no mail handler opens, the export folder is opened instead so the saved file can
             // be attached by hand.
             BtnOpenFolder_Click(sender, e);
-            System.Windows.MessageBox.Show(this,
+            MessageBox.Show(this,
                 "E-Mail konnte nicht geöffnet werden. Der Bericht liegt im BugReports-Ordner.",
                 "Teilen",
                 MessageBoxButton.OK,
@@ -247,12 +247,12 @@ public partial class DiagnosticsWindow : Window
             Directory.CreateDirectory(Path.GetDirectoryName(dialog.FileName)!);
             File.WriteAllText(dialog.FileName, ReportBox.Text);
             AppDiagnostics.Log("UI", $"Bugreport gespeichert: {dialog.FileName}");
-            System.Windows.MessageBox.Show(this, $"Datei gespeichert:\n{dialog.FileName}", "Gespeichert", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show(this, $"Datei gespeichert:\n{dialog.FileName}", "Gespeichert", MessageBoxButton.OK, MessageBoxImage.Information);
         }
         catch (Exception ex)
         {
             AppDiagnostics.LogException("UI", ex, "Bugreport speichern fehlgeschlagen");
-            System.Windows.MessageBox.Show(this, ex.Message, "Fehler", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, ex.Message, "Fehler", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 }
