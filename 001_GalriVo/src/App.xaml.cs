@@ -83,7 +83,7 @@ public partial class App : Application
             var runs = roh.Select(x => string.IsNullOrWhiteSpace(x.RunId) ? x.TaskId : x.RunId).Distinct(StringComparer.OrdinalIgnoreCase).Count();
             // Entries of kind "roh" are lines the stream parser could not interpret; any of them
             // makes the check exit with code 1.
-            var unbekannt = roh.Count(x => x.Kind == "roh");
+            var unbekannt = roh.Count(x => x.Kind == Models.AgentStreamKinds.Roh);
             var kinds = string.Join(", ", roh.GroupBy(x => x.Kind).Select(g => $"{g.Key}={g.Count()}"));
             Console.WriteLine($"Agenten-Mitschnitt: {roh.Count} Schritte in {runs} Lauf/Laeufen · {kinds}");
             Console.WriteLine("Ordner: " + AgentStreamService.StreamFolder);

@@ -10,7 +10,7 @@ public sealed class AgentStreamEvent
 
     public DateTime TimestampUtc { get; set; } = DateTime.UtcNow;
 
-    public string Source { get; set; } = "Agent";
+    public string Source { get; set; } = AgentStreamSources.Unbekannt;
 
     public string TaskId { get; set; } = "";
 

@@ -180,7 +180,7 @@ public static class BoardStore
         // days ago stays.
         var cutoff = DateTime.UtcNow.AddDays(-olderThanDays);
         var toMove = active.Tasks
-            .Where(t => t.Status == "done" && t.UpdatedUtc < cutoff)
+            .Where(t => t.Status == BoardStatuses.Done && t.UpdatedUtc < cutoff)
             .ToList();
 
         if (toMove.Count == 0)
@@ -192,7 +192,7 @@ public static class BoardStore
         EnsureSaveAllowed(ArchivePath);
         foreach (var task in toMove)
         {
-            task.Status = "archived";
+            task.Status = BoardStatuses.Archived;
             task.Log.Add($"{DateTime.Now:yyyy-MM-dd HH:mm} Ins Archiv verschoben (Curator)");
             archive.Tasks.Add(task);
         }

@@ -178,7 +178,7 @@ public static class DispatchQueueService
                 continue;
             }
 
-            if (task.Status is "done" or "archived")
+            if (task.Status is BoardStatuses.Done or BoardStatuses.Archived)
             {
                 AppDiagnostics.Log("DISPATCH-QUEUE", $"Übersprungen (erledigt): {entry.TaskId}");
                 continue;

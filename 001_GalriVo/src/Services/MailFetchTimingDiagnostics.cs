@@ -120,8 +120,8 @@ public sealed class MailFetchTimingSession
                     : new List<string>();
                 lines.Add(line);
                 // Keeps only the newest 200 lines; with 201 lines the first one is skipped.
-                if (lines.Count > 200)
-                    lines = lines.Skip(lines.Count - 200).ToList();
+                if (lines.Count > MailFetchTimingDiagnostics.MaxReportLines)
+                    lines = lines.Skip(lines.Count - MailFetchTimingDiagnostics.MaxReportLines).ToList();
                 File.WriteAllLines(path, lines, System.Text.Encoding.UTF8);
             }
         }

@@ -44,9 +44,9 @@ public sealed class AgentStreamEntryViewModel : CommunityToolkit.Mvvm.ComponentM
     /// <summary>
     /// Kind flags compare exact lowercase strings; another casing matches none of them.
     /// </summary>
-    public bool IsDenken => Entry.Kind == "denken";
-    public bool IsAntwort => Entry.Kind == "antwort";
-    public bool IsWerkzeug => Entry.Kind == "werkzeug";
-    public bool IsFehler => Entry.Kind == "fehler";
-    public bool IsErgebnis => Entry.Kind == "ergebnis";
+    public bool IsDenken => Entry.Kind == AgentStreamKinds.Denken;
+    public bool IsAntwort => Entry.Kind == AgentStreamKinds.Antwort;
+    public bool IsWerkzeug => Entry.Kind == AgentStreamKinds.Werkzeug;
+    public bool IsFehler => Entry.Kind == AgentStreamKinds.Fehler;
+    public bool IsErgebnis => Entry.Kind == AgentStreamKinds.Ergebnis;
 }

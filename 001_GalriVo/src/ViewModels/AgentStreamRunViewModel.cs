@@ -77,13 +77,13 @@ public sealed partial class AgentStreamRunViewModel : ObservableObject
         if (entry.IsFehler)
             HasError = true;
         // Only these kinds update the summary line; thinking and tool steps never replace it.
-        if (entry.Kind is "antwort" or "ergebnis" or "status" or "fehler")
+        if (entry.Kind is AgentStreamKinds.Antwort or AgentStreamKinds.Ergebnis or AgentStreamKinds.Status or AgentStreamKinds.Fehler)
             LastLine = Kuerzen(entry.Text);
         // A run ends on a result, a status starting with "Lauf beendet", or an error containing
         // "beendet", each case-insensitive; IsFinished is never reset.
-        if (entry.Kind == "ergebnis"
-            || (entry.Kind == "status" && entry.Text.StartsWith("Lauf beendet", StringComparison.OrdinalIgnoreCase))
-            || (entry.Kind == "fehler" && entry.Text.Contains("beendet", StringComparison.OrdinalIgnoreCase)))
+        if (entry.Kind == AgentStreamKinds.Ergebnis
+            || (entry.Kind == AgentStreamKinds.Status && entry.Text.StartsWith("Lauf beendet", StringComparison.OrdinalIgnoreCase))
+            || (entry.Kind == AgentStreamKinds.Fehler && entry.Text.Contains("beendet", StringComparison.OrdinalIgnoreCase)))
             IsFinished = true;
         NotifyStateChanged();
     }

@@ -40,7 +40,7 @@ public partial class MainViewModel : ObservableObject
                 Title = title,
                 Description = NewDescription.Trim(),
                 DoneWhen = NewDoneWhen.Trim(),
-                Status = "inbox",
+                Status = BoardStatuses.Inbox,
                 Priority = Math.Clamp(NewPriority, 1, 9),
                 CreatedUtc = now,
                 UpdatedUtc = now,
@@ -69,16 +69,16 @@ public partial class MainViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void MoveToInbox() => MoveSelected("inbox");
+    private void MoveToInbox() => MoveSelected(BoardStatuses.Inbox);
 
     [RelayCommand]
-    private void MoveToReady() => MoveSelected("ready");
+    private void MoveToReady() => MoveSelected(BoardStatuses.Ready);
 
     [RelayCommand]
-    private void MoveToInProgress() => MoveSelected("in_progress");
+    private void MoveToInProgress() => MoveSelected(BoardStatuses.InProgress);
 
     [RelayCommand]
-    private void MoveToDone() => MoveSelected("done");
+    private void MoveToDone() => MoveSelected(BoardStatuses.Done);
 
     [RelayCommand]
     private void CopyCursorPrompt()
@@ -165,12 +165,12 @@ public partial class MainViewModel : ObservableObject
             // Only one task may be in_progress at a time. Every other in_progress task drops back
             // to ready with a log line before the selected task moves, so the saved board never
             // holds two.
-            if (status == "in_progress")
+            if (status == BoardStatuses.InProgress)
             {
                 // nur eine Task gleichzeitig in_progress — andere zurück auf ready
-                foreach (var other in _board.Tasks.Where(t => t.Status == "in_progress" && t != task))
+                foreach (var other in _board.Tasks.Where(t => t.Status == BoardStatuses.InProgress && t != task))
                 {
-                    other.Status = "ready";
+                    other.Status = BoardStatuses.Ready;
                     other.Log.Add($"{DateTime.Now:yyyy-MM-dd HH:mm} Zurück auf ready (andere Task gestartet)");
                     other.UpdatedUtc = DateTime.UtcNow;
                 }
@@ -240,10 +240,10 @@ public partial class MainViewModel : ObservableObject
     private void RefreshColumns()
     {
         var selectedId = SelectedTask?.Id;
-        FillColumn(InboxTasks, "inbox");
-        FillColumn(ReadyTasks, "ready");
-        FillColumn(InProgressTasks, "in_progress");
-        FillColumn(DoneTasks, "done");
+        FillColumn(InboxTasks, BoardStatuses.Inbox);
+        FillColumn(ReadyTasks, BoardStatuses.Ready);
+        FillColumn(InProgressTasks, BoardStatuses.InProgress);
+        FillColumn(DoneTasks, BoardStatuses.Done);
         RefreshBoardRunCards();
         SelectedTask = selectedId is null ? null : FindCard(selectedId);
     }
@@ -315,7 +315,7 @@ public partial class MainViewModel : ObservableObject
         // Ordinal comparison, so task ids must match exactly, including case.
         if (dispatch is null || !string.Equals(dispatch.TaskId, selectedId, StringComparison.Ordinal))
         {
-            var isTaskDone = SelectedTask?.Task.Status == "done";
+            var isTaskDone = SelectedTask?.Task.Status == BoardStatuses.Done;
             if (isTaskDone)
             {
                 SelectedTaskDispatchLabel = "Fertig";
@@ -535,16 +535,16 @@ public partial class MainViewModel : ObservableObject
     private void UpdateActionButtons()
     {
         CanDeleteSelectedTask = SelectedTask is not null
-            && SelectedTask.Task.Status != "archived";
+            && SelectedTask.Task.Status != BoardStatuses.Archived;
         CanShowTaskResult = SelectedTask is not null
-            && SelectedTask.Task.Status is "done" or "archived";
+            && SelectedTask.Task.Status is BoardStatuses.Done or BoardStatuses.Archived;
 
         // Dispatch is allowed for any resolved task that is not done or archived. On the chat
         // page, unsaved text in the prompt, title or description also enables it, even with no
         // task.
         var dispatchTask = ResolveDispatchTask();
         CanDispatchToCursor = dispatchTask is not null
-            && dispatchTask.Status is not ("done" or "archived");
+            && dispatchTask.Status is not (BoardStatuses.Done or BoardStatuses.Archived);
         if (!CanDispatchToCursor && IsChatPage)
         {
             if (!string.IsNullOrWhiteSpace(PromptCompilerInput)
@@ -604,8 +604,8 @@ public partial class MainViewModel : ObservableObject
 
     private void UpdateSystemStatus()
     {
-        var ready = _board.Tasks.Count(t => t.Status == "ready");
-        var inProgress = _board.Tasks.Count(t => t.Status == "in_progress");
+        var ready = _board.Tasks.Count(t => t.Status == BoardStatuses.Ready);
+        var inProgress = _board.Tasks.Count(t => t.Status == BoardStatuses.InProgress);
         var dispatch = AgentDispatchService.LoadDispatch();
         SystemStatusLine1 =
             $"Dispatch: {dispatch?.Status ?? "bereit"} · {inProgress} in Arbeit · {ready} bereit";

@@ -444,7 +444,7 @@ public partial class MainViewModel : ObservableObject
     {
         try
         {
-            SaveChatTaskInternal("ready");
+            SaveChatTaskInternal(BoardStatuses.Ready);
         }
         catch (BoardStore.StorageBlockedException ex)
         {
@@ -503,7 +503,7 @@ public partial class MainViewModel : ObservableObject
                 Title = title,
                 Description = ResolveChatTaskDescriptionForSave(),
                 DoneWhen = doneWhen,
-                Status = targetStatus ?? "inbox",
+                Status = targetStatus ?? BoardStatuses.Inbox,
                 Priority = Math.Clamp(NewPriority, 1, 9),
                 Project = SelectedProject,
                 Constraints = NewConstraints.Trim(),
@@ -518,7 +518,7 @@ public partial class MainViewModel : ObservableObject
 
         // A task already in progress keeps its status, so saving as ready never pulls a running
         // task back.
-        if (targetStatus != null && task.Status != "in_progress")
+        if (targetStatus != null && task.Status != BoardStatuses.InProgress)
         {
             task.Status = targetStatus;
         }
@@ -596,7 +596,7 @@ public partial class MainViewModel : ObservableObject
         // Grounding counts as done once any compile history exists, not per task.
         var hasGrounding = PromptCompilerHistory.Count > 0;
         var isRunning = task != null && DispatchWorkersService.IsTaskActive(task.Id);
-        var status = task?.Status ?? "inbox";
+        var status = task?.Status ?? BoardStatuses.Inbox;
         // With no required criteria All returns true, so evaluation can complete on status alone.
         var allRequiredDone = AcceptanceCriteria
             .Where(c => c.IsRequired)
@@ -606,14 +606,14 @@ public partial class MainViewModel : ObservableObject
         SetPipelineStep("grounding", hasGrounding, task != null && !hasGrounding);
         // The ready step completes for any status at or past ready; it is active only once
         // grounding exists and the task is still in the inbox.
-        SetPipelineStep("ready", status == "ready" || status == "in_progress" || status == "done",
-            hasGrounding && status == "inbox");
-        SetPipelineStep("execution", status == "done", status == "in_progress" || isRunning);
+        SetPipelineStep("ready", status == BoardStatuses.Ready || status == BoardStatuses.InProgress || status == BoardStatuses.Done,
+            hasGrounding && status == BoardStatuses.Inbox);
+        SetPipelineStep("execution", status == BoardStatuses.Done, status == BoardStatuses.InProgress || isRunning);
         // Evaluation is active only after a result exists and no worker is running, and completes
         // only when done and all required criteria are met.
-        SetPipelineStep("evaluation", status == "done" && allRequiredDone,
-            status == "in_progress" && !isRunning && task?.Result != null);
-        SetPipelineStep("done", status == "done", false);
+        SetPipelineStep("evaluation", status == BoardStatuses.Done && allRequiredDone,
+            status == BoardStatuses.InProgress && !isRunning && task?.Result != null);
+        SetPipelineStep("done", status == BoardStatuses.Done, false);
     }
 
     private void SetPipelineStep(string key, bool isComplete, bool isActive)

@@ -329,7 +329,7 @@ public partial class MainViewModel : ObservableObject
 
             // Done and archived tasks are rejected before any worker check, so they can never be
             // resent from here.
-            if (task.Status == "done" || task.Status == "archived")
+            if (task.Status == BoardStatuses.Done || task.Status == BoardStatuses.Archived)
             {
                 MessageBox.Show("Erledigte Aufgaben können nicht erneut gesendet werden.", "Cursor", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;

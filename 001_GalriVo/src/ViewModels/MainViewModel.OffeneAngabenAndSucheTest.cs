@@ -207,13 +207,13 @@ public partial class MainViewModel : ObservableObject
         // Status comparison is ordinal and case-sensitive; a value like "Offen" in the file counts
         // in none of these buckets.
         OffeneAngabenCountOffen = _offeneAngabeItems.Count(i =>
-            string.Equals(i.Status, "offen", StringComparison.Ordinal));
+            string.Equals(i.Status, OffeneAngabeStatus.Offen, StringComparison.Ordinal));
         OffeneAngabenCountEingetragen = _offeneAngabeItems.Count(i =>
-            string.Equals(i.Status, "eingetragen", StringComparison.Ordinal));
+            string.Equals(i.Status, OffeneAngabeStatus.Eingetragen, StringComparison.Ordinal));
         OffeneAngabenCountUebernommen = _offeneAngabeItems.Count(i =>
-            string.Equals(i.Status, "uebernommen", StringComparison.Ordinal));
+            string.Equals(i.Status, OffeneAngabeStatus.Uebernommen, StringComparison.Ordinal));
         OffeneAngabenCountNichtNoetig = _offeneAngabeItems.Count(i =>
-            string.Equals(i.Status, "nicht_noetig", StringComparison.Ordinal));
+            string.Equals(i.Status, OffeneAngabeStatus.NichtNoetig, StringComparison.Ordinal));
     }
 
     private void RebuildOffeneAngabenGruppen()
@@ -242,9 +242,9 @@ public partial class MainViewModel : ObservableObject
     private bool PassesOffeneAngabenFilter(OffeneAngabeItemViewModel item) =>
         OffeneAngabenFilter switch
         {
-            OffeneAngabenFilterMode.Offen => string.Equals(item.Status, "offen", StringComparison.Ordinal),
-            OffeneAngabenFilterMode.Eingetragen => string.Equals(item.Status, "eingetragen", StringComparison.Ordinal),
-            OffeneAngabenFilterMode.Uebernommen => string.Equals(item.Status, "uebernommen", StringComparison.Ordinal),
+            OffeneAngabenFilterMode.Offen => string.Equals(item.Status, OffeneAngabeStatus.Offen, StringComparison.Ordinal),
+            OffeneAngabenFilterMode.Eingetragen => string.Equals(item.Status, OffeneAngabeStatus.Eingetragen, StringComparison.Ordinal),
+            OffeneAngabenFilterMode.Uebernommen => string.Equals(item.Status, OffeneAngabeStatus.Uebernommen, StringComparison.Ordinal),
             _ => true,
         };
 

@@ -50,7 +50,7 @@ namespace GalriVo.ViewModels
 
                     // Tasks that are done or archived are rejected, so a transcript never lands on
                     // a task that is already closed.
-                    if (task.Status is "done" or "archived")
+                    if (task.Status is BoardStatuses.Done or BoardStatuses.Archived)
                     {
                         message = "Erledigte Aufgaben können kein Transkript mehr erhalten.";
                         return false;
@@ -138,7 +138,7 @@ namespace GalriVo.ViewModels
                 Title = options.NewTitle.Trim(),
                 Description = "",
                 DoneWhen = options.NewDoneWhen.Trim(),
-                Status = "inbox",
+                Status = BoardStatuses.Inbox,
                 Priority = Math.Clamp(options.NewPriority, 1, 9),
                 CreatedUtc = now,
                 UpdatedUtc = now,

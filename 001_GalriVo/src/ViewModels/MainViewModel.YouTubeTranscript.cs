@@ -341,7 +341,7 @@ public partial class MainViewModel
     /// <summary>Offene Kanban-Aufgaben für Transkript-Zuweisung (ohne Done/Archiv).</summary>
     public IReadOnlyList<TranscriptDispatchTaskOption> GetTranscriptDispatchTaskOptions() =>
         _board.Tasks
-            .Where(t => t.Status is not ("done" or "archived"))
+            .Where(t => t.Status is not (BoardStatuses.Done or BoardStatuses.Archived))
             .OrderBy(t => GetStatusSortRank(t.Status))
             .ThenBy(t => t.Priority)
             .ThenByDescending(t => t.UpdatedUtc)

@@ -45,9 +45,9 @@ public partial class OffeneAngabeItemViewModel : ObservableObject
         {
             // A taken-over entry edited afterwards reads as "eingetragen" until saved; the model
             // status itself stays "uebernommen".
-            if (_model.Status == "uebernommen" && (Wert != (_model.Wert ?? "") || Notiz != (_model.Notiz ?? "")))
+            if (_model.Status == OffeneAngabeStatus.Uebernommen && (Wert != (_model.Wert ?? "") || Notiz != (_model.Notiz ?? "")))
             {
-                return "eingetragen";
+                return OffeneAngabeStatus.Eingetragen;
             }
 
             return _model.Status;
@@ -56,9 +56,9 @@ public partial class OffeneAngabeItemViewModel : ObservableObject
 
     public string StatusLabel => Status switch
     {
-        "eingetragen" => "Eingetragen",
-        "uebernommen" => "Übernommen",
-        "nicht_noetig" => "Nicht nötig",
+        OffeneAngabeStatus.Eingetragen => "Eingetragen",
+        OffeneAngabeStatus.Uebernommen => "Übernommen",
+        OffeneAngabeStatus.NichtNoetig => "Nicht nötig",
         _ => "Offen",
     };
 
@@ -67,7 +67,7 @@ public partial class OffeneAngabeItemViewModel : ObservableObject
     /// is being edited.
     /// </summary>
     public bool ShowUebernommenInfo =>
-        string.Equals(_model.Status, "uebernommen", StringComparison.Ordinal);
+        string.Equals(_model.Status, OffeneAngabeStatus.Uebernommen, StringComparison.Ordinal);
 
     public string? UebernommenAm => _model.UebernommenAm;
     public string? UebernommenVon => _model.UebernommenVon;
@@ -81,12 +81,12 @@ public partial class OffeneAngabeItemViewModel : ObservableObject
         // even when a note is present.
         if (string.IsNullOrWhiteSpace(Wert))
         {
-            _model.Status = "offen";
+            _model.Status = OffeneAngabeStatus.Offen;
             _model.EingetragenAm = null;
         }
         else
         {
-            _model.Status = "eingetragen";
+            _model.Status = OffeneAngabeStatus.Eingetragen;
             // Local time without offset, for example 2024-05-03T14:07:09.
             _model.EingetragenAm = DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss");
         }
@@ -100,7 +100,7 @@ public partial class OffeneAngabeItemViewModel : ObservableObject
     {
         _model.Wert = Wert;
         _model.Notiz = Notiz;
-        _model.Status = "nicht_noetig";
+        _model.Status = OffeneAngabeStatus.NichtNoetig;
         NotifyStatusChanged();
     }
 
