@@ -22,14 +22,14 @@ public partial class App : Application
 
         // Screenshot capture is checked before diagnostics and crash handlers are set up, so a
         // capture run leaves no log entries and does not open the normal window.
-        var exportPfad = e.Args.FirstOrDefault(a => a.StartsWith("--aufnahme=", StringComparison.OrdinalIgnoreCase));
-        if (exportPfad is not null)
+        var aufnahmeArg = e.Args.FirstOrDefault(a => a.StartsWith("--aufnahme=", StringComparison.OrdinalIgnoreCase));
+        if (aufnahmeArg is not null)
         {
             InspectionMode.Enabled = true;
             // No window stays open while capturing, so the app must not quit when a window closes;
             // CaptureAndExit ends it explicitly.
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
-            _ = CaptureAndExit(e.Args, exportPfad.Split('=', 2)[1]);
+            _ = CaptureAndExit(e.Args, aufnahmeArg.Split('=', 2)[1]);
             return;
         }
         if (InspectionMode.Enabled)
@@ -79,13 +79,13 @@ public partial class App : Application
 
         if (e.Args.Contains("--smoke-stream", StringComparer.OrdinalIgnoreCase))
         {
-            var roh = AgentStreamService.LoadRecent(2, 4000);
-            var runs = roh.Select(x => string.IsNullOrWhiteSpace(x.RunId) ? x.TaskId : x.RunId).Distinct(StringComparer.OrdinalIgnoreCase).Count();
+            var schritte = AgentStreamService.LoadRecent(2, 4000);
+            var runs = schritte.Select(x => string.IsNullOrWhiteSpace(x.RunId) ? x.TaskId : x.RunId).Distinct(StringComparer.OrdinalIgnoreCase).Count();
             // Entries of kind "roh" are lines the stream parser could not interpret; any of them
             // makes the check exit with code 1.
-            var unbekannt = roh.Count(x => x.Kind == Models.AgentStreamKinds.Roh);
-            var kinds = string.Join(", ", roh.GroupBy(x => x.Kind).Select(g => $"{g.Key}={g.Count()}"));
-            Console.WriteLine($"Agenten-Mitschnitt: {roh.Count} Schritte in {runs} Lauf/Laeufen · {kinds}");
+            var unbekannt = schritte.Count(x => x.Kind == Models.AgentStreamKinds.Roh);
+            var kinds = string.Join(", ", schritte.GroupBy(x => x.Kind).Select(g => $"{g.Key}={g.Count()}"));
+            Console.WriteLine($"Agenten-Mitschnitt: {schritte.Count} Schritte in {runs} Lauf/Laeufen · {kinds}");
             Console.WriteLine("Ordner: " + AgentStreamService.StreamFolder);
             if (unbekannt > 0)
             {

@@ -65,7 +65,7 @@ public class HostingerWebsiteDeployTests : TestRoot
         Assert.Equal(["geändert: css/site.css", "neu: img/logo.svg", "neu: index.html"], compare.Log.Split('\n'));
         Assert.Equal("body{color:blue}", OnServer("css/site.css"));
 
-        var upload = HostingerWebsiteDeployService.RunFullDeploy();
+        var upload = HostingerWebsiteDeployService.RunUpload();
 
         Assert.True(upload.Success, upload.Message);
         Assert.Equal("body{color:red}", OnServer("css/site.css"));
@@ -86,7 +86,7 @@ public class HostingerWebsiteDeployTests : TestRoot
                  {
                      HostingerWebsiteDeployService.ApplySetup,
                      HostingerWebsiteDeployService.RunCompare,
-                     HostingerWebsiteDeployService.RunFullDeploy
+                     HostingerWebsiteDeployService.RunUpload
                  })
         {
             var result = step();

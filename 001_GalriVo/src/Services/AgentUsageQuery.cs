@@ -24,7 +24,7 @@ public static class AgentUsageWeights
     /// </summary>
     public static double Weighted(AgentUsageConsumptionRow row)
     {
-        var zusatz = row.InputUncached * InputUncached
+        var gewichtet = row.InputUncached * InputUncached
             + row.Output * Output
             + row.CacheWrite5Min * CacheWrite5Min
             + row.CacheWrite1Hour * CacheWrite1Hour
@@ -32,7 +32,7 @@ public static class AgentUsageWeights
         // ReasoningOutput is read but never added, because reasoning tokens are already counted in
         // Output; adding them here would count Codex reasoning twice.
         _ = row.ReasoningOutput; // Reasoning ist bereits in den Output enthalten.
-        return zusatz;
+        return gewichtet;
     }
 }
 

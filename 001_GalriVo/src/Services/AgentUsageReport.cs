@@ -155,11 +155,11 @@ public static class AgentUsageReport
         var max = deltas.Max();
         // The ratio is taken over the full span of ordered points, not only over the pairs that
         // went into the median.
-        var weightedForRaw = WeightedToRawRatio(rows, provider, ordered.First().ZeitUtc, ordered.Last().ZeitUtc);
+        var rawPerWeighted = WeightedToRawRatio(rows, provider, ordered.First().ZeitUtc, ordered.Last().ZeitUtc);
         // Scales the weighted tokens per 1 % up to 100 % and converts them to raw tokens with the
         // raw-to-weighted ratio over the whole span of the measured points. Example: median 5,000
         // weighted per 1 % and ratio 2.0 give 100 % ≈ 1,000,000 raw.
-        var inRoh = (long)(median * 100 * weightedForRaw);
+        var inRoh = (long)(median * 100 * rawPerWeighted);
         var hint = $"100 % ≈ {FormatTokens(inRoh)} roh / {FormatWeighted(median * 100)} gewichtet";
         return new AgentUsageCalibrationLine(
             anbieter, limitArt, $"Kalibrierung {limitArt}: Median {FormatWeighted(median)} je 1 % ({deltas.Count} Paare, Spanne {FormatWeighted(min)}–{FormatWeighted(max)})",

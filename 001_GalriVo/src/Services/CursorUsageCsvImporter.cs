@@ -214,7 +214,7 @@ public static class CursorUsageCsvImporter
                 // and latest event.
                 var first = events[0].Utc.ToString("O");
                 var last = events[^1].Utc.ToString("O");
-                var noteSuffix = filterSinceUtcValue == null
+                var note = filterSinceUtcValue == null
                     ? $"CSV-Import ({events.Count} Events, alle)"
                     : $"CSV-Import ({filteredCount} Events seit RAG-Start)";
 
@@ -230,7 +230,7 @@ public static class CursorUsageCsvImporter
                     SourceFiles = csvPaths.Select(p => Path.GetFileName(p) ?? p).ToArray(),
                     ImportSignature = signature,
                     UpdatedUtc = DateTime.UtcNow.ToString("O"),
-                    Note = noteSuffix,
+                    Note = note,
                     LastImportFolder = existing.LastImportFolder
                 });
 

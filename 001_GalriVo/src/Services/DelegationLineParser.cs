@@ -131,14 +131,14 @@ public static DelegationEvent? Parse(string line)
         {
             var run = runs[i];
             if (run.IsOpen || run.BlockerResolved || !run.HadTerminalProblem || run.EndTime is not { } ended) continue;
-            var superseded = runs.Skip(i + 1).FirstOrDefault(later =>
+            var successor = runs.Skip(i + 1).FirstOrDefault(later =>
                 !later.IsOpen && !later.IsOrphaned && later.ExitCode == 0 && later.Blocker is null
                 && later.Start.Time >= ended && later.EndTime is { } end && end > ended
                 && SameAssignment(run, later));
-            if (superseded is null) continue;
+            if (successor is null) continue;
             run.BlockerResolved = true;
-            run.BlockerResolvedAt = superseded.EndTime;
-            run.BlockerResolvedNote = $"Blocker gelöst: gleicher Auftrag später erfolgreich beendet ({superseded.EndTime:dd.MM. HH:mm}).";
+            run.BlockerResolvedAt = successor.EndTime;
+            run.BlockerResolvedNote = $"Blocker gelöst: gleicher Auftrag später erfolgreich beendet ({successor.EndTime:dd.MM. HH:mm}).";
         }
     }
 

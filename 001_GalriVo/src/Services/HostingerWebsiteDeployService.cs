@@ -77,7 +77,7 @@ public static class HostingerWebsiteDeployService
 
     public static HostingerDeployStepResult RunSync() => RunStep(Sync);
 
-    public static HostingerDeployStepResult RunFullDeploy() => RunStep(Upload);
+    public static HostingerDeployStepResult RunUpload() => RunStep(Upload);
 
     public static HostingerDeployStepResult RunFullWorkflow() => RunStep((settings, log) =>
     {

@@ -253,8 +253,8 @@ public sealed class ImapMailSource : IMailSource, IMailTrashSource
             var archiveSince = DateTime.UtcNow.AddDays(-365);
             // The end of the archive range, matching the 14-day default of FetchInboxAsync so the
             // two lists do not overlap at default settings.
-            var setupEnd = DateTime.UtcNow.AddDays(-14);
-            var query = SearchQuery.DeliveredAfter(archiveSince).And(SearchQuery.DeliveredBefore(setupEnd));
+            var archiveUntil = DateTime.UtcNow.AddDays(-14);
+            var query = SearchQuery.DeliveredAfter(archiveSince).And(SearchQuery.DeliveredBefore(archiveUntil));
             var uids = await inbox.SearchAsync(query, cancellationToken).ConfigureAwait(false);
             if (uids.Count == 0)
             {
@@ -416,9 +416,9 @@ public sealed class ImapMailSource : IMailSource, IMailTrashSource
     {
         var uid = summary.UniqueId;
         var hints = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        if (gmailCategories.TryGetValue(uid.Id, out var hint))
+        if (gmailCategories.TryGetValue(uid.Id, out var categories))
         {
-            foreach (var h in hint)
+            foreach (var h in categories)
             {
                 hints.Add(h);
             }
@@ -685,7 +685,7 @@ public sealed class ImapMailSource : IMailSource, IMailTrashSource
     /// yields an empty string, so a broken body never stops the header listing.
     /// </summary>
     private static async Task<string> LoadPreviewAsync(
-        IMailFolder inbox,
+        IMailFolder folder,
         IMessageSummary summary,
         CancellationToken cancellationToken)
     {
@@ -693,7 +693,7 @@ public sealed class ImapMailSource : IMailSource, IMailTrashSource
         {
             if (summary.TextBody != null)
             {
-                var entity = await inbox.GetBodyPartAsync(summary.UniqueId, summary.TextBody, cancellationToken).ConfigureAwait(false);
+                var entity = await folder.GetBodyPartAsync(summary.UniqueId, summary.TextBody, cancellationToken).ConfigureAwait(false);
                 if (entity is TextPart text)
                 {
                     return MailInboxLogic.StripHtmlPreview(text.Text, 200);
@@ -702,7 +702,7 @@ public sealed class ImapMailSource : IMailSource, IMailTrashSource
 
             if (summary.HtmlBody != null)
             {
-                var entity = await inbox.GetBodyPartAsync(summary.UniqueId, summary.HtmlBody, cancellationToken).ConfigureAwait(false);
+                var entity = await folder.GetBodyPartAsync(summary.UniqueId, summary.HtmlBody, cancellationToken).ConfigureAwait(false);
                 if (entity is TextPart html)
                 {
                     return MailInboxLogic.StripHtmlPreview(html.Text, 200);

@@ -201,7 +201,7 @@ namespace GalriVo.Services
             // True when the subject names an invoice, payment or contract end and carries no
             // advertising marker. Several later steps key off this instead of the raw regex match,
             // so "20 % Rabatt auf Ihre Rechnung" counts as advertising, not finance.
-            var financialWerbung = financialSubject && !SubjectHasWerbeMarker(mail.Subject);
+            var financialOhneWerbung = financialSubject && !SubjectHasWerbeMarker(mail.Subject);
 
             // 1. Gesperrter Absender -> Aussortiert (immer, unabhaengig von der Echtheit).
             if (TryMatchBlocked(mail.FromAddress, fromDomain, settings, out var blockedLabel))
@@ -236,10 +236,10 @@ namespace GalriVo.Services
                 // For such financial subjects the verdict is softened to Unsicher even when the
                 // mismatch would otherwise sort the mail out. A failed authentication then
                 // replaces the generic brand-mismatch reason with a clearer one.
-                reasons.Add(financialWerbung && auth == MailAuthResult.Fehlgeschlagen
+                reasons.Add(financialOhneWerbung && auth == MailAuthResult.Fehlgeschlagen
                     ? "Die Echtheitsprüfung des Absenders ist fehlgeschlagen."
                     : fakeReason);
-                return Finish(financialWerbung ? MailVerdict.Unsicher : fakeVerdict, fakeKind, auth, reasons);
+                return Finish(financialOhneWerbung ? MailVerdict.Unsicher : fakeVerdict, fakeKind, auth, reasons);
             }
 
             // 4. Displayname maskiert eine andere Absenderadresse -> Aussortiert.
@@ -263,7 +263,7 @@ namespace GalriVo.Services
             // "rechnung"/"invoice". Example: "Ihre Rechnung" from dhl.de gives false, so step 6c
             // still treats it as financial. "Ihre Sendung, Rechnung anbei" gives true, and 6c
             // applies only if the payment-problem regex also matches.
-            var deliveryPaymentProblem = knownDelivery && DeliverySubjectKeywords.Any(keyword =>
+            var knownDeliveryBeyondInvoice = knownDelivery && DeliverySubjectKeywords.Any(keyword =>
                 keyword != "rechnung" && keyword != "invoice" &&
                 (mail.Subject ?? "").Contains(keyword, StringComparison.OrdinalIgnoreCase));
 
@@ -271,7 +271,7 @@ namespace GalriVo.Services
             //     wichtige Mail, Echtheit vorausgesetzt. Lieferbenachrichtigungen bekannter Dienste
             //     fallen nur bei einem Zahlungsproblem hierunter. Ohne bestaetigte Echtheit bleibt
             //     die Nachricht Unsicher.
-            if (financialWerbung && (!deliveryPaymentProblem || PaymentProblemSubjectRegex.IsMatch(mail.Subject ?? "")))
+            if (financialOhneWerbung && (!knownDeliveryBeyondInvoice || PaymentProblemSubjectRegex.IsMatch(mail.Subject ?? "")))
             {
                 if (auth != MailAuthResult.Bestanden)
                 {

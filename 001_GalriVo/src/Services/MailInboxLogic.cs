@@ -200,7 +200,7 @@ public static class MailInboxLogic
         // the newest ones.
         var ordered = mailsNewestFirst.OrderByDescending(m => m.Date).ToList();
         var needIds = new HashSet<string>(StringComparer.Ordinal);
-        var groesserPreviewFetches = 0;
+        var readPreviewCount = 0;
         foreach (var m in ordered)
         {
             // Sorted-out mails never get a preview; unread mails always do, and read mails only up
@@ -209,9 +209,9 @@ public static class MailInboxLogic
                 continue;
             if (!m.IsUnread)
             {
-                if (groesserPreviewFetches >= 40)
+                if (readPreviewCount >= 40)
                     continue;
-                groesserPreviewFetches++;
+                readPreviewCount++;
             }
 
             needIds.Add(m.MessageId);

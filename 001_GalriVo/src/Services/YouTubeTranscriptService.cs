@@ -269,15 +269,15 @@ public static class YouTubeTranscriptService
             return null;
         }
 
-        var info = new DirectoryInfo(folder).GetFiles("*.txt");
-        if (info.Length == 0)
+        var files = new DirectoryInfo(folder).GetFiles("*.txt");
+        if (files.Length == 0)
         {
             return null;
         }
 
         // Sorted descending by last write time, so index 0 is the newest file.
-        Array.Sort(info, (a, b) => b.LastWriteTimeUtc.CompareTo(a.LastWriteTimeUtc));
-        return info[0].FullName;
+        Array.Sort(files, (a, b) => b.LastWriteTimeUtc.CompareTo(a.LastWriteTimeUtc));
+        return files[0].FullName;
     }
 }
 

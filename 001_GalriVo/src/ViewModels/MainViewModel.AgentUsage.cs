@@ -90,19 +90,19 @@ public partial class MainViewModel : ObservableObject
                 AgentUsageClaudeFuenfStdInput.Replace(',', '.'),
                 System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.InvariantCulture,
-                out var p5)
+                out var fiveHourPercent)
             || !double.TryParse(
                 AgentUsageClaudeWocheInput.Replace(',', '.'),
                 System.Globalization.NumberStyles.Any,
                 System.Globalization.CultureInfo.InvariantCulture,
-                out var pWeek))
+                out var weekPercent))
         {
             AgentUsageClaudeInputError = "Bitte gültige Prozentzahlen eingeben (0–100).";
             return;
         }
 
         // Range is inclusive: 0 and 100 are valid.
-        if (p5 < 0 || p5 > 100 || pWeek < 0 || pWeek > 100)
+        if (fiveHourPercent < 0 || fiveHourPercent > 100 || weekPercent < 0 || weekPercent > 100)
         {
             AgentUsageClaudeInputError = "Prozentwerte müssen zwischen 0 und 100 liegen.";
             return;
@@ -110,7 +110,7 @@ public partial class MainViewModel : ObservableObject
 
         try
         {
-            new LimitSnapshotStore().Append(p5, pWeek, source: "manuell", plan: "Pro");
+            new LimitSnapshotStore().Append(fiveHourPercent, weekPercent, source: "manuell", plan: "Pro");
             // Reloads from the store after appending, so the view shows what was actually
             // persisted.
             var (snaps, _) = new LimitSnapshotStore().LoadAll();

@@ -375,12 +375,12 @@ public partial class MainViewModel : ObservableObject
                 RefreshColumns();
             }
 
-            var d = AgentDispatchService.LoadDispatch();
+            var dispatch = AgentDispatchService.LoadDispatch();
             // An older single-dispatch file that is still dispatched or running gets a worker
             // entry first, so the active-worker check below already counts it.
-            MigrateLegacyActiveDispatch(d);
+            MigrateLegacyActiveDispatch(dispatch);
             var activeWorkers = DispatchWorkersService.GetActiveWorkers();
-            var isActive = activeWorkers.Count > 0 || AgentDispatchService.IsActiveDispatch(d);
+            var isActive = activeWorkers.Count > 0 || AgentDispatchService.IsActiveDispatch(dispatch);
             // Only on the change from active to idle is the queue processed, once per finished run
             // rather than on every two-second tick.
             if (_lastDispatchWasActive && !isActive)
@@ -440,24 +440,24 @@ public partial class MainViewModel : ObservableObject
 
                 StartDispatchPolling();
             }
-            else if (d is not null)
+            else if (dispatch is not null)
             {
-                DispatchStatusLine = d.Status switch
+                DispatchStatusLine = dispatch.Status switch
                 {
                     "dispatched" => "Agent läuft…",
                     "running" => "Agent läuft…",
                     "completed" => "Fertig",
                     "failed" => "Fehlgeschlagen",
                     "cancelled" => "Abgebrochen",
-                    _ => d.Status,
+                    _ => dispatch.Status,
                 };
-                if (d.Status is "dispatched" or "running" && d.DispatchedUtc is { } d0)
+                if (dispatch.Status is "dispatched" or "running" && dispatch.DispatchedUtc is { } dispatchedUtc)
                 {
-                    var age = DateTime.UtcNow - d0;
+                    var age = DateTime.UtcNow - dispatchedUtc;
                     var ageText = age.TotalMinutes >= 1
                         ? $"{(int)age.TotalMinutes}:{age.Seconds:D2} Min."
                         : $"{(int)age.TotalSeconds} Sek.";
-                    DispatchStatusText = $"Task {d.TaskId} · läuft seit {ageText} (normal: 2–5 Min., bitte warten)";
+                    DispatchStatusText = $"Task {dispatch.TaskId} · läuft seit {ageText} (normal: 2–5 Min., bitte warten)";
                     var dispatchLog = ReadDispatchWorkerLogTail();
                     if (!string.IsNullOrWhiteSpace(dispatchLog))
                     {
@@ -469,9 +469,9 @@ public partial class MainViewModel : ObservableObject
                 else
                 {
                     DispatchStatusText =
-                        $"Task {d.TaskId}" +
-                        (d.DispatchedUtc is { } d1 ? $" · gestartet {d1.ToLocalTime():yyyy-MM-dd HH:mm}" : "") +
-                        (string.IsNullOrWhiteSpace(d.Result) ? "" : " · " + d.Result);
+                        $"Task {dispatch.TaskId}" +
+                        (dispatch.DispatchedUtc is { } startedUtc ? $" · gestartet {startedUtc.ToLocalTime():yyyy-MM-dd HH:mm}" : "") +
+                        (string.IsNullOrWhiteSpace(dispatch.Result) ? "" : " · " + dispatch.Result);
                     StopDispatchPolling();
                 }
             }
@@ -481,7 +481,7 @@ public partial class MainViewModel : ObservableObject
             // no file, is shown instead so the panel never stays stale.
             try
             {
-                DispatchDetailJson = JsonSerializer.Serialize(d, new JsonSerializerOptions { WriteIndented = true });
+                DispatchDetailJson = JsonSerializer.Serialize(dispatch, new JsonSerializerOptions { WriteIndented = true });
             }
             catch
             {
@@ -607,7 +607,7 @@ public partial class MainViewModel : ObservableObject
         var ready = _board.Tasks.Count(t => t.Status == BoardStatuses.Ready);
         var inProgress = _board.Tasks.Count(t => t.Status == BoardStatuses.InProgress);
         var dispatch = AgentDispatchService.LoadDispatch();
-        SystemStatusLine1 =
+        SystemStatusLine =
             $"Dispatch: {dispatch?.Status ?? "bereit"} · {inProgress} in Arbeit · {ready} bereit";
     }
 

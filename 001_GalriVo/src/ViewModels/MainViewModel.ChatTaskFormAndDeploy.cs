@@ -693,7 +693,7 @@ public partial class MainViewModel : ObservableObject
 
     [RelayCommand(CanExecute = nameof(CanRunHostingerDeploy))]
     private Task HostingerDeployAsync() =>
-        RunHostingerDeployStepAsync("Upload", HostingerWebsiteDeployService.RunFullDeploy);
+        RunHostingerDeployStepAsync("Upload", HostingerWebsiteDeployService.RunUpload);
 
     [RelayCommand(CanExecute = nameof(CanRunHostingerDeploy))]
     private Task HostingerAllInOneAsync() =>

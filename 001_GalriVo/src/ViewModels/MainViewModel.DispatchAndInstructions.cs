@@ -30,10 +30,10 @@ public partial class MainViewModel : ObservableObject
         if (result.SkippedUnchanged)
         {
             var doc = ExternalTokenUsageStore.Load();
-            var imported = doc.UpdatedUtc;
+            var updatedUtc = doc.UpdatedUtc;
             // RoundtripKind keeps the UTC kind of an ISO timestamp so ToLocalTime converts it
             // correctly; an unparsable or missing value shows "unbekannt" instead of throwing.
-            var imp = DateTime.TryParse(imported, null, System.Globalization.DateTimeStyles.RoundtripKind, out var dt)
+            var updatedDisplay = DateTime.TryParse(updatedUtc, null, System.Globalization.DateTimeStyles.RoundtripKind, out var dt)
                 ? dt.ToLocalTime().ToString("dd.MM.yyyy HH:mm")
                 : "unbekannt";
             // A stored FilterSinceUtc means the stored counts were cut at the RAG start, so the
@@ -51,7 +51,7 @@ public partial class MainViewModel : ObservableObject
             if (allowForceReload)
             {
                 var answer = MessageBox.Show(
-                    $"CSV bereits aktuell — Stand {imp}, {events}.\n\n" +
+                    $"CSV bereits aktuell — Stand {updatedDisplay}, {events}.\n\n" +
                     $"Quellen: {files}\n\n" +
                     "Beim Öffnen wurden bekannte Ordner automatisch gescannt.\n" +
                     "Liegt der neue Cursor-Export woanders: „CSV importieren…“ oder Datei hierher ziehen.\n\n" +

@@ -264,15 +264,15 @@ public partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(IsOffeneAngabenFilterUebernommen));
     }
 
-    [RelayCommand(CanExecute = nameof(CanRunSucheTestAutoFill))]
+    [RelayCommand(CanExecute = nameof(CanRunSucheTest))]
     private async Task RunSucheTestFullPipelineAsync()
     {
         // Guards against re-entry when the command is invoked directly, bypassing CanExecute.
-        if (SucheTestAutoFillRunning)
+        if (IsSucheTestRunning)
             return;
 
-        SucheTestAutoFillRunning = true;
-        // The run commands and reset share CanRunSucheTestAutoFill, so all must be told the flag
+        IsSucheTestRunning = true;
+        // The run commands and reset share CanRunSucheTest, so all must be told the flag
         // changed, or another button stays enabled during the run.
         RunSucheTestFullPipelineCommand.NotifyCanExecuteChanged();
         RunSucheTestAutoFillCommand.NotifyCanExecuteChanged();
@@ -301,20 +301,20 @@ public partial class MainViewModel : ObservableObject
         }
         finally
         {
-            SucheTestAutoFillRunning = false;
+            IsSucheTestRunning = false;
             RunSucheTestFullPipelineCommand.NotifyCanExecuteChanged();
             RunSucheTestAutoFillCommand.NotifyCanExecuteChanged();
             ResetSucheTestCommand.NotifyCanExecuteChanged();
         }
     }
 
-    [RelayCommand(CanExecute = nameof(CanRunSucheTestAutoFill))]
+    [RelayCommand(CanExecute = nameof(CanRunSucheTest))]
     private async Task RunSucheTestAutoFillAsync()
     {
-        if (SucheTestAutoFillRunning)
+        if (IsSucheTestRunning)
             return;
 
-        SucheTestAutoFillRunning = true;
+        IsSucheTestRunning = true;
         // Every command sharing the flag is re-notified here and in finally, so none of their
         // buttons keeps a stale enabled state.
         RunSucheTestFullPipelineCommand.NotifyCanExecuteChanged();
@@ -344,19 +344,19 @@ public partial class MainViewModel : ObservableObject
         }
         finally
         {
-            SucheTestAutoFillRunning = false;
+            IsSucheTestRunning = false;
             RunSucheTestFullPipelineCommand.NotifyCanExecuteChanged();
             RunSucheTestAutoFillCommand.NotifyCanExecuteChanged();
             ResetSucheTestCommand.NotifyCanExecuteChanged();
         }
     }
 
-    private bool CanRunSucheTestAutoFill() => !SucheTestAutoFillRunning;
+    private bool CanRunSucheTest() => !IsSucheTestRunning;
 
-    [RelayCommand(CanExecute = nameof(CanRunSucheTestAutoFill))]
+    [RelayCommand(CanExecute = nameof(CanRunSucheTest))]
     private async Task ResetSucheTestAsync()
     {
-        if (SucheTestAutoFillRunning)
+        if (IsSucheTestRunning)
             return;
 
         if (MessageBox.Show(
@@ -370,7 +370,7 @@ public partial class MainViewModel : ObservableObject
         }
 
         // Set only after the confirmation dialog, so cancelling leaves all buttons enabled.
-        SucheTestAutoFillRunning = true;
+        IsSucheTestRunning = true;
         RunSucheTestFullPipelineCommand.NotifyCanExecuteChanged();
         RunSucheTestAutoFillCommand.NotifyCanExecuteChanged();
         ResetSucheTestCommand.NotifyCanExecuteChanged();
@@ -400,7 +400,7 @@ public partial class MainViewModel : ObservableObject
         }
         finally
         {
-            SucheTestAutoFillRunning = false;
+            IsSucheTestRunning = false;
             RunSucheTestFullPipelineCommand.NotifyCanExecuteChanged();
             RunSucheTestAutoFillCommand.NotifyCanExecuteChanged();
             ResetSucheTestCommand.NotifyCanExecuteChanged();

@@ -44,7 +44,7 @@ public partial class MainViewModel : ObservableObject
 
         // The input is not null-checked here, so CanCompilePrompt must rule out null input.
         var rawInput = PromptCompilerInput!.Trim();
-        var chatSessionBefore = _activeChatTaskId;
+        var previousChatTaskId = _activeChatTaskId;
         SavePromptCompilerDraftForCurrentTask();
         try
         {
@@ -55,7 +55,7 @@ public partial class MainViewModel : ObservableObject
 
             // When saving created or changed the task id, the draft is saved again under the new
             // id so the typed text is not lost.
-            if (!string.Equals(chatSessionBefore, _activeChatTaskId, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(previousChatTaskId, _activeChatTaskId, StringComparison.OrdinalIgnoreCase))
                 PromptCompilerDraftStore.Save(_activeChatTaskId, rawInput);
 
             var dispatchTask = ResolveDispatchTask(autoSaveChat: false);

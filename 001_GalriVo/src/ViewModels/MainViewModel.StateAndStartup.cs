@@ -98,7 +98,7 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty] private string _pageTitle = "Board";
     [ObservableProperty] private string _pageSubtitle = "";
     [ObservableProperty] private bool _showDispatchAction = true;
-    [ObservableProperty] private string _systemStatusLine1 = "";
+    [ObservableProperty] private string _systemStatusLine = "";
     [ObservableProperty] private int _apiPort = 7841;
     [ObservableProperty] private string _apiToken = "";
     [ObservableProperty] private bool _apiListenAllInterfaces = true;

@@ -28,13 +28,13 @@ public partial class MainViewModel
         RefreshYouTubeTranscriptArchiveList();
 
         var script = YouTubeTranscriptService.ResolveScriptPath();
-        var req = YouTubeTranscriptService.ResolveRequirementsPath();
+        var requirementsPath = YouTubeTranscriptService.ResolveRequirementsPath();
         var scriptHint = script is null
             ? "Script: nicht gefunden"
             : $"Script: {script}";
-        var setupHint = req is null
+        var setupHint = requirementsPath is null
             ? "Setup: pip install -r requirements.txt (Ordner tools\\transskript)"
-            : $"Setup: pip install -r \"{req}\"";
+            : $"Setup: pip install -r \"{requirementsPath}\"";
 
         // While a run is in progress, a non-empty info text is kept so that the live result or
         // error line is not overwritten by the setup hints.

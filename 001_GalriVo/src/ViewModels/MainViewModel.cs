@@ -199,5 +199,5 @@ public partial class MainViewModel : ObservableObject
     private int _offeneAngabenCountNichtNoetig;
 
     [ObservableProperty]
-    private bool _sucheTestAutoFillRunning;
+    private bool _isSucheTestRunning;
 }

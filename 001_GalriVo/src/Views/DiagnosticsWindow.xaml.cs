@@ -18,7 +18,7 @@ public partial class DiagnosticsWindow : Window
     private bool _autoRunDone;
     private DispatcherTimer? _reportDebounceTimer;
 
-    public string BugReportPath { get; }
+    public string BugReportDirectory { get; }
 
     public DiagnosticsWindow(
         Func<DiagnosticsContext> contextFactory,
@@ -29,7 +29,7 @@ public partial class DiagnosticsWindow : Window
         _contextFactory = contextFactory;
         _reportFactory = reportFactory;
         _onOpenActivityLog = onOpenActivityLog;
-        BugReportPath = AppDiagnostics.BugReportExportDirectory;
+        BugReportDirectory = AppDiagnostics.BugReportExportDirectory;
         InitializeComponent();
         BtnActivityLog.Visibility = _onOpenActivityLog != null ? Visibility.Visible : Visibility.Collapsed;
 
