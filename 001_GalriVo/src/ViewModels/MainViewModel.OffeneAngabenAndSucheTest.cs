@@ -272,11 +272,6 @@ public partial class MainViewModel : ObservableObject
             return;
 
         IsSucheTestRunning = true;
-        // The run commands and reset share CanRunSucheTest, so all must be told the flag
-        // changed, or another button stays enabled during the run.
-        RunSucheTestFullPipelineCommand.NotifyCanExecuteChanged();
-        RunSucheTestAutoFillCommand.NotifyCanExecuteChanged();
-        ResetSucheTestCommand.NotifyCanExecuteChanged();
         SucheTestStatus = "Pipeline laeuft: alle Suchen -> Auswertung -> Report (kann mehrere Minuten dauern) …";
 
         try
@@ -302,9 +297,6 @@ public partial class MainViewModel : ObservableObject
         finally
         {
             IsSucheTestRunning = false;
-            RunSucheTestFullPipelineCommand.NotifyCanExecuteChanged();
-            RunSucheTestAutoFillCommand.NotifyCanExecuteChanged();
-            ResetSucheTestCommand.NotifyCanExecuteChanged();
         }
     }
 
@@ -315,11 +307,6 @@ public partial class MainViewModel : ObservableObject
             return;
 
         IsSucheTestRunning = true;
-        // Every command sharing the flag is re-notified here and in finally, so none of their
-        // buttons keeps a stale enabled state.
-        RunSucheTestFullPipelineCommand.NotifyCanExecuteChanged();
-        RunSucheTestAutoFillCommand.NotifyCanExecuteChanged();
-        ResetSucheTestCommand.NotifyCanExecuteChanged();
         SucheTestStatus = "Auto-Fill laeuft — Suchen ueber Agent-API …";
 
         try
@@ -345,9 +332,6 @@ public partial class MainViewModel : ObservableObject
         finally
         {
             IsSucheTestRunning = false;
-            RunSucheTestFullPipelineCommand.NotifyCanExecuteChanged();
-            RunSucheTestAutoFillCommand.NotifyCanExecuteChanged();
-            ResetSucheTestCommand.NotifyCanExecuteChanged();
         }
     }
 
@@ -371,9 +355,6 @@ public partial class MainViewModel : ObservableObject
 
         // Set only after the confirmation dialog, so cancelling leaves all buttons enabled.
         IsSucheTestRunning = true;
-        RunSucheTestFullPipelineCommand.NotifyCanExecuteChanged();
-        RunSucheTestAutoFillCommand.NotifyCanExecuteChanged();
-        ResetSucheTestCommand.NotifyCanExecuteChanged();
         SucheTestStatus = "Zuruecksetzen …";
 
         try
@@ -401,9 +382,6 @@ public partial class MainViewModel : ObservableObject
         finally
         {
             IsSucheTestRunning = false;
-            RunSucheTestFullPipelineCommand.NotifyCanExecuteChanged();
-            RunSucheTestAutoFillCommand.NotifyCanExecuteChanged();
-            ResetSucheTestCommand.NotifyCanExecuteChanged();
         }
     }
 

@@ -192,6 +192,18 @@ public partial class MainViewModel : ObservableObject
         HostingerAllInOneCommand.NotifyCanExecuteChanged();
     }
 
+    /// <summary>
+    /// The pipeline, auto-fill and reset commands share this flag through CanRunSucheTest, so all
+    /// three re-evaluate CanExecute when a run starts or ends; otherwise another button would stay
+    /// enabled during the run.
+    /// </summary>
+    partial void OnIsSucheTestRunningChanged(bool value)
+    {
+        RunSucheTestFullPipelineCommand.NotifyCanExecuteChanged();
+        RunSucheTestAutoFillCommand.NotifyCanExecuteChanged();
+        ResetSucheTestCommand.NotifyCanExecuteChanged();
+    }
+
     partial void OnIsMailPageChanged(bool value) => Mail.SetPageActive(value);
 
     partial void OnOffeneAngabenFilterChanged(OffeneAngabenFilterMode value)
